@@ -57,7 +57,7 @@ namespace BusinessLayer.Snapshots
                             .Select(elem => new ExclusionListItem
                             {
                                 Resource = elem.Attribute("resource").Value,
-                                Action = elem.Attribute("action").Value.Equals("Inclusion") ? Snapshots.Filtering.ExlusionListItemType.Inclusion : Snapshots.Filtering.ExlusionListItemType.Exclustion,
+                                Action = elem.Attribute("action").Value.Equals("Inclusion") ? Snapshots.Filtering.ExlusionListItemType.Inclusion : Snapshots.Filtering.ExlusionListItemType.Exclusion,
                                 Location = elem.Attribute("location").Value,
                                 Name = elem.Attribute("name").Value,
                                 Value = elem.Attribute("value").Value,

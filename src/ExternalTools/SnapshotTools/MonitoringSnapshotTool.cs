@@ -120,11 +120,11 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 			var snapshotItems = SnapshotConfiguration.LocalDrives.Concat(SnapshotConfiguration.RegistryRoots).Where(item => item.IsSelected);
 			foreach (var item in snapshotItems)
 			{
-				item.State = SnapshotConfiguration.ScanState.Complete;
+				item.State = SnapshotConfiguration.ScanState.Completed;
 			}
 			if (SnapshotConfiguration.PermissionsSnapshot.IsSelected)
 			{
-				SnapshotConfiguration.PermissionsSnapshot.State = SnapshotConfiguration.ScanState.Complete;
+				SnapshotConfiguration.PermissionsSnapshot.State = SnapshotConfiguration.ScanState.Completed;
 			}
 
 			return true;

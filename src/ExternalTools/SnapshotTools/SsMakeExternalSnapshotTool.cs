@@ -12,10 +12,10 @@ using System.Xml.Linq;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Common.Utils;
-using BusinessLayer.Snapshots.Interfaces;
 using BusinessLayer.Snapshots.Snapshots;
 using PACE.Common.Logging;
 using ZetaLongPaths;
+using Native = ZetaLongPaths.Native;
 
 namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 {

@@ -12,7 +12,6 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
     using BusinessLayer.Common.Configurations;
     using BusinessLayer.Common.Messaging;
     using BusinessLayer.Common.Utils;
-    using BusinessLayer.DiffModel.Service;
     using BusinessLayer.Snapshots.Constants;
     using BusinessLayer.Snapshots.Snapshots.Comparers;
     using BusinessLayer.Snapshots.Snapshots.ManagmentObjects;

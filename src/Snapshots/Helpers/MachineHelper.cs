@@ -1,7 +1,6 @@
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.DiffModel;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
-using BusinessLayer.TreeProcessing.ImportExport;
 using Microsoft.Win32;
 using PACE.Common.Logging;
 using System;

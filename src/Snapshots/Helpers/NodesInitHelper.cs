@@ -1,8 +1,6 @@
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.DiffModel;
-using BusinessLayer.Helpers;
 using BusinessLayer.Snapshots.Snapshots.ManagmentObjects;
-using BusinessLayer.TreeProcessing.ImportExport;
 using PACE.Common.Logging;
 using PACE.Common.RegistryFileParser.Abstraction;
 using System;
@@ -193,7 +191,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 
                 // The CDATA markers are added as text, so XLinq escapes them on save as ordinary
                 // characters rather than writing a CDATA section.
-                caseEl.Add(string.Format("<![CDATA[{0}]]>", XmlFormatHelper.CleanInvalidXmlChars(o.VariableValue)));
+                caseEl.Add(string.Format("<![CDATA[{0}]]>", ShortcutHelper.CleanInvalidXmlChars(o.VariableValue)));
                 envVarEl.Add(caseEl);
                 element.Add(envVarEl);
             }
@@ -218,7 +216,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                     new XAttribute("si", snapshotId));
                 var caseEl = new XElement("case", new XAttribute("si", snapshotId));
 
-                caseEl.Add(string.Format("<![CDATA[{0}]]>", XmlFormatHelper.CleanInvalidXmlChars(o.VariableValue)));
+                caseEl.Add(string.Format("<![CDATA[{0}]]>", ShortcutHelper.CleanInvalidXmlChars(o.VariableValue)));
                 envVarEl.Add(caseEl);
                 element.Add(envVarEl);
             }

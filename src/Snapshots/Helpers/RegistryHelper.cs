@@ -1,5 +1,4 @@
 using BusinessLayer.DiffModel;
-using BusinessLayer.TreeProcessing.ImportExport;
 using Microsoft.Win32;
 using PACE.Common.Logging;
 using PACE.Common.RegistryFileParser.Abstraction;

@@ -198,7 +198,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 							// the tool can see it.
 							lock (semaphor)
 							{
-								if (semaphor.IsFileSystemScan || semaphor.IsRegistryScan)
+								if (semaphor.FileSystemScan || semaphor.RegistryScan)
 								{
 									Thread.Sleep(200);
 									// In a do-while, continue jumps to the loop condition, so an
@@ -269,7 +269,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 
 					// A failed archive is deleted so a leftover partial .mgsn cannot be taken as
 					// an existing snapshot by the checks near the start.
-					if (result != SevenZip.SevenZipErrCodes.Success)
+					if (result != SevenZip.SevenZipErrCodes.OK)
 					{
 						if (ZlpIOHelper.FileExists(path))
 						{

@@ -1,5 +1,5 @@
 using BusinessLayer.Common;
-using BusinessLayer.Common.Configurations.SnapshotConfiguration;
+using BusinessLayer.Common.Configurations;
 using BusinessLayer.Snapshots.Constants;
 using System;
 using System.Collections.Generic;

@@ -1,11 +1,8 @@
 using BusinessLayer.Common;
 using BusinessLayer.Common.Utils;
-using BusinessLayer.Common.Utils.Htm;
-using BusinessLayer.Logger;
 using BusinessLayer.Snapshots.ExternalTools;
 using BusinessLayer.Snapshots.ExternalTools.ShortcutTool;
 using BusinessLayer.Snapshots.Snapshots.Helpers;
-using BusinessLayer.Snapshots.Snapshots.RegistryHive;
 using BusinessLayer.Utils;
 using Microsoft.Win32;
 using ZetaLongPaths;

@@ -1,0 +1,11 @@
+namespace BusinessLayer.Snapshots.Constants
+{
+    /// <summary>
+    /// The parts of a product version that are read from an uninstall key.
+    /// </summary>
+    public enum VersionType
+    {
+        VersionMajor,
+        VersionMinor
+    }
+}

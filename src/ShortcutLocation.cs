@@ -1,0 +1,12 @@
+namespace BusinessLayer.Snapshots
+{
+    /// <summary>
+    /// Where a shortcut lies, for the shortcut exclusion options.
+    /// </summary>
+    public enum ShortcutLocation
+    {
+        Desktop,
+        QuickLaunch,
+        Uninstall
+    }
+}
