@@ -142,8 +142,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
 
             if (usedLoc && !string.IsNullOrEmpty(locExp))
             {
-                // The expression is lowercased before parsing, and the MSI directory lookup
-                // compares lowercased Directory_id values, so only lowercase ids can match.
+                // The expression is lowercased before parsing; the MSI directory lookup ignores
+                // the case of Directory_id values.
                 stringLocExpression = EnvironmentVariableParsing(locExp.ToLower());
                 try
                 {
@@ -246,7 +246,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
             {
                 string dirId = m.Groups[1].Value;
                 var paths = SystemData.MsiTemplate.Descendants("msi_dir")
-                    .Where(dir => dir.Attribute("Directory_id") != null && dir.Attribute("Directory_id").Value.ToLower().CompareTo(dirId) == 0)
+                    .Where(dir => dir.Attribute("Directory_id") != null && dir.Attribute("Directory_id").Value.ToLower().CompareTo(dirId.ToLower()) == 0)
                     .Descendants("path")
                     .Where(path =>
                         {
@@ -433,7 +433,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
         /// <summary>
         /// Groups the rules by resource and gives each group to every filter that accepts that
         /// resource, built with that filter's regex options. Any action other than Inclusion
-        /// becomes Exclusion.
+        /// becomes Exclusion. A rule with a part that cannot be resolved into a pattern is left out,
+        /// since a part without a pattern matches everything.
         /// </summary>
         private void ByExclusionLists()
         {
@@ -463,10 +464,20 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
                             FilterItemType = item.Resource
                         };
 
+                        if (IsUnresolved(item.Location, ret.Location) || IsUnresolved(item.Name, ret.Name) || IsUnresolved(item.Value, ret.Value))
+                        {
+                            return null;
+                        }
+
                         return ret;
-                    }).ToList());
+                    }).Where(filterItem => filterItem != null).ToList());
                 }
             }
+        }
+
+        private static bool IsUnresolved(string rule, ExclusionListFilterItem.Pattern pattern)
+        {
+            return !string.IsNullOrEmpty(rule) && !pattern.IsValid;
         }
 
         #endregion
