@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,7 +8,7 @@ using System.Xml.Linq;
 namespace BusinessLayer.Common.Configurations
 {
     /// <summary>
-    /// The snapshot settings, read once from SnapshotConfiguration.xml beside the library, and the
+    /// The snapshot settings, read once from SnapshotConfiguration.xml in the application folder, and the
     /// state of the sections of the snapshot being taken.
     /// </summary>
     public static class SnapshotConfiguration
@@ -68,7 +69,7 @@ namespace BusinessLayer.Common.Configurations
         }
 
         internal static readonly XElement Settings =
-            XDocument.Load(Path.Combine(Path.GetDirectoryName(typeof(SnapshotConfiguration).Assembly.Location), "SnapshotConfiguration.xml")).Root;
+            XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SnapshotConfiguration.xml")).Root;
 
         private static readonly XElement Folders = Settings.Element("Folders");
         private static readonly XElement Sections = Settings.Element("Sections");

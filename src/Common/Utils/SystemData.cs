@@ -6,8 +6,8 @@ using System.Xml.Linq;
 namespace BusinessLayer.Common.Utils
 {
     /// <summary>
-    /// Facts about this machine, and the MSI directory template (MsiTemplate.xml beside the
-    /// library) that resolves [$Directory_id] references.
+    /// Facts about this machine, and the MSI directory template (MsiTemplate.xml in the
+    /// application folder) that resolves [$Directory_id] references.
     /// </summary>
     public static class SystemData
     {
@@ -41,7 +41,7 @@ namespace BusinessLayer.Common.Utils
 
         private static XDocument LoadMsiTemplate()
         {
-            var path = Path.Combine(Path.GetDirectoryName(typeof(SystemData).Assembly.Location), "MsiTemplate.xml");
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MsiTemplate.xml");
             return File.Exists(path) ? XDocument.Load(path) : null;
         }
     }
