@@ -7,9 +7,7 @@ using System.Linq;
 using System.Xml.Linq;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Snapshots;
-using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Snapshots.Snapshots.Helpers;
-using Microsoft.Win32;
 using Xunit;
 
 namespace BusinessLayer.Tests
@@ -19,46 +17,24 @@ namespace BusinessLayer.Tests
     /// </summary>
     public class SnapshotTests : IDisposable
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), "snaptest_" + Guid.NewGuid().ToString("N"));
+        private readonly TestMachine machine = new TestMachine();
+        private readonly string root;
         private readonly string drive;
 
         public SnapshotTests()
         {
-            drive = Path.Combine(root, "drive");
-            Directory.CreateDirectory(Path.Combine(drive, "Nested", "Deep"));
-            File.WriteAllText(Path.Combine(drive, "settings.ini"), "[main]\nkey=value\n");
-            File.WriteAllText(Path.Combine(drive, "Nested", "notes.txt"), "line one of the notes\n");
-            File.WriteAllText(Path.Combine(drive, "Nested", "Deep", "data.bin"), "data");
-            File.WriteAllText(Path.Combine(drive, "Nested", "App.lnk"), "not really a link");
-            var wmiData = Path.Combine(root, "wmi.xml");
-            new XDocument(new XElement("wmi",
-                new XElement("Win32_LogicalDisk", new XAttribute("Name", drive), new XAttribute("DriveType", "3")),
-                new XElement("Win32_Environment", new XAttribute("Name", "SNAPTEST_SYS"), new XAttribute("UserName", "<SYSTEM>"), new XAttribute("VariableValue", @"C:\Tools")),
-                new XElement("Win32_Environment", new XAttribute("Name", "SNAPTEST_USER"), new XAttribute("UserName", Environment.UserDomainName + "\\" + Environment.UserName), new XAttribute("VariableValue", "user value")),
-                new XElement("Win32_Service", new XAttribute("Name", "SnapSvc"), new XAttribute("DisplayName", "Snap service"), new XAttribute("PathName", @"C:\svc.exe"),
-                    new XAttribute("StartMode", "Auto"), new XAttribute("StartName", "LocalSystem"), new XAttribute("ServiceType", "Own Process"), new XAttribute("AcceptStop", "true")),
-                new XElement("Win32_NetworkAdapter", new XAttribute("Name", "Ethernet adapter"), new XAttribute("DeviceID", "7"), new XAttribute("MACAddress", "00:11:22:33:44:55"),
-                    new XAttribute("PNPDeviceID", "PCI\\VEN_8086"), new XAttribute("ProductName", "Ethernet"), new XAttribute("ServiceName", "e1000")))).Save(wmiData);
-            Environment.SetEnvironmentVariable("WMI_DATA", wmiData);
-            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\SnapshotTest"))
-            {
-                key.SetValue("Setting", "on");
-            }
-
-            SnapshotConfiguration.SnapShotFolderSysTracer = root;
-            ExternalSnapshotTool.PackagingMethod = ExternalSnapshotTool.PackagingMethodEnum.Snapshotting;
+            root = machine.Root;
+            drive = machine.Drive;
         }
 
         public void Dispose()
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\SnapshotTest", false);
-            Environment.SetEnvironmentVariable("WMI_DATA", null);
-            Directory.Delete(root, true);
+            machine.Dispose();
         }
 
         private static BackgroundWorker Worker()
         {
-            return new BackgroundWorker { WorkerSupportsCancellation = true };
+            return TestMachine.Worker();
         }
 
         private static XDocument ReadArchive(string archive, int snapshotId, out string[] entries)
@@ -77,7 +53,6 @@ namespace BusinessLayer.Tests
         public void CreateSnapShot_TakesBothSnapshotsIntoArchives()
         {
             var resultFolder = SnapshotConfiguration.SnapShotFolder;
-            Directory.CreateDirectory(resultFolder);
             for (int id = 1; id <= 2; id++)
             {
                 var input = new CreateSnapShotInput(resultFolder, id, true, null) { BackgroundWorker = Worker() };
@@ -168,7 +143,7 @@ namespace BusinessLayer.Tests
             Assert.Null(files["small.ini"].Attribute("cp"));
             Assert.Equal("file", (string)files["Upper.LNK"].Attribute("type"));
             var copy = Path.Combine(SnapshotHelper.TempPath, (string)files["settings.ini"].Attribute("cp"));
-            Assert.Equal("[main]\nkey=value\n", File.ReadAllText(copy));
+            Assert.Equal("[main]\nkey=value\nold=gone\n", File.ReadAllText(copy));
             var live = second.Descendants("file").Single(f => (string)f.Attribute("name") == "settings.ini");
             Assert.True(File.Exists((string)live.Attribute("cp")));
         }

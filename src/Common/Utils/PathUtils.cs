@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text.RegularExpressions;
 
 namespace BusinessLayer.Common.Utils
@@ -7,14 +6,19 @@ namespace BusinessLayer.Common.Utils
     public static class PathUtils
     {
         /// <summary>
-        /// The path of a file or folder as seen from basePath, for example "a\b\c.ico" from "a"
-        /// gives "b\c.ico".
+        /// The path of a file under basePath as seen from there, for example "a\b\c.ico" from "a"
+        /// gives "b\c.ico"; a path elsewhere comes back as it is.
         /// </summary>
         public static string GetRelativePath(string path, string basePath)
         {
-            var baseUri = new Uri(basePath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar);
-            var relative = baseUri.MakeRelativeUri(new Uri(path)).ToString();
-            return Uri.UnescapeDataString(relative).Replace('/', Path.DirectorySeparatorChar);
+            var root = basePath.TrimEnd('\\', '/');
+            if (path.Length > root.Length + 1 && path.StartsWith(root, StringComparison.OrdinalIgnoreCase) &&
+                (path[root.Length] == '\\' || path[root.Length] == '/'))
+            {
+                return path.Substring(root.Length + 1);
+            }
+
+            return path;
         }
 
         /// <summary>

@@ -56,12 +56,16 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 		}
 
 		/// <summary>
-		/// Copies monitoring.xml into the snapshot folder and replaces any earlier txt_files there
-		/// with the fresh ones; always reports success.
+		/// Copies monitoring.xml, where there is one, into the snapshot folder and replaces any
+		/// earlier txt_files there with the fresh ones; always reports success.
 		/// </summary>
 		public bool Compare(string snapshotDirPath, string snapshotDirPath2 = null)
 		{
-			ZlpIOHelper.CopyFile(SnapshotConfiguration.SnapShotFolder + "\\monitoring.xml", snapshotDirPath + "\\monitoring.xml", true);
+			// Without a monitoring result nothing is copied, and MergeDiffFile reports it.
+			if (ZlpIOHelper.FileExists(SnapshotConfiguration.SnapShotFolder + "\\monitoring.xml"))
+			{
+				ZlpIOHelper.CopyFile(SnapshotConfiguration.SnapShotFolder + "\\monitoring.xml", snapshotDirPath + "\\monitoring.xml", true);
+			}
 
 			// Move the txt_files from monitoringPath into snapshotDir
 			var fromDir = System.IO.Path.Combine(SnapshotConfiguration.SnapShotFolder, "txt_files");
