@@ -73,5 +73,53 @@ namespace BusinessLayer.Tests
             Assert.Equal("Test Publisher", (string)product.Attribute("publisher"));
             Assert.Equal("2.1", (string)product.Attribute("displayversion"));
         }
+    
+        [Fact]
+        public void CompareShapshots_TwoArchivesOfOtherFolders_CompareTheSameWay()
+        {
+            machine.TakeSnapshot(1);
+            machine.Install();
+            machine.TakeSnapshot(2);
+            var before = Path.Combine(machine.Root, "before.mgsn");
+            var after = Path.Combine(machine.Root, "after.mgsn");
+            File.Move(Path.Combine(SnapshotConfiguration.SnapShotFolder, "snapshot1.mgsn"), before);
+            File.Move(Path.Combine(SnapshotConfiguration.SnapShotFolder, "snapshot2.mgsn"), after);
+
+            var watcher = machine.Compare(Input(before, after));
+
+            Assert.Equal("DiffFileCreated", watcher.Heard.Last());
+            var diff = XDocument.Load(watcher.DiffPath);
+            Assert.Equal("3", (string)Single(diff, "file", "data.bin").Attribute("si"));
+            Assert.Equal("1", (string)Single(diff, "file", "settings.ini").Attribute("parsed"));
+        }
+
+        [Fact]
+        public void CompareShapshots_MissingSecondSnapshot_WritesNoDiff()
+        {
+            machine.TakeSnapshot(1);
+            var input = Input(SnapshotConfiguration.SnapShotFolder);
+
+            var watcher = machine.Compare(input);
+
+            Assert.Equal(new[] { "CompareStarted", "DiffFileCreated" }, watcher.Heard);
+            Assert.False(File.Exists(input.DiffFilePath));
+        }
+
+        [Fact]
+        public void CompareShapshots_CancelledWorker_EndsInProcessCanceled()
+        {
+            machine.TakeSnapshot(1);
+            machine.TakeSnapshot(2);
+            var input = Input(SnapshotConfiguration.SnapShotFolder);
+            var watcher = (TestMachine.Watcher)input.Watcher;
+
+            SnapshotComparer.CompareShapshots(input);
+            input.BackgroundWorker.CancelAsync();
+
+            Assert.True(watcher.Done.Wait(TimeSpan.FromMinutes(1)));
+            Assert.Equal("ProcessCanceled", watcher.Heard.Last());
+            Assert.False(File.Exists(input.DiffFilePath));
+            Assert.False(Directory.Exists(input.TempSnapshotFolder));
+        }
     }
 }
