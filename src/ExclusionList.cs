@@ -66,9 +66,9 @@ namespace BusinessLayer.Snapshots
                                 ValueText = elem.Attribute("value_text") != null ? elem.Attribute("value_text").Value : string.Empty
                             });
 
-            // The query is lazy, so an error on one item stops AddRange with nothing from this
-            // call added.
-            AddRange(items);
+            // The query is read in full first, so an error on one item stops the call with
+            // nothing from it added.
+            AddRange(items.ToList());
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace BusinessLayer.Tests
       <key path='Software' id='software'>
         <value name='MRUList' id='mrulist' type='1'>abc</value>
         <value name='Path' id='path' type='1'>C:\Temp\cache</value>
-        <value name='Blob' id='blob' type='1' enc='1'>ENCODED</value>
+        <value name='Blob' id='blob' type='1' enc='1' si='3'>ENCODED<origin enc='1'>ENCODED</origin></value>
         <value name='Kept' id='kept' type='1'>C:\App</value>
       </key>
     </key>
@@ -63,7 +63,7 @@ namespace BusinessLayer.Tests
 
         private static XDocument Filter(ExclusionList list)
         {
-            var diff = XDocument.Parse(Diff.Replace("ENCODED", Convert.ToBase64String(Encoding.Unicode.GetBytes("secret token"))));
+            var diff = XDocument.Parse(Diff.Replace("ENCODED", Convert.ToBase64String(Encoding.Unicode.GetBytes("secret token!"))));
             new FilterManager(list).Filter(diff);
             return diff;
         }
@@ -142,7 +142,7 @@ namespace BusinessLayer.Tests
             var diff = Filter(new ExclusionList());
 
             Assert.All(diff.Root.Element("localdrives").Descendants(), e => Assert.Equal("1", (string)e.Attribute("incl")));
-            Assert.All(diff.Root.Element("registry").Descendants(), e => Assert.Equal("1", (string)e.Attribute("incl")));
+            Assert.All(diff.Root.Element("registry").Descendants().Where(e => e.Name != "origin"), e => Assert.Equal("1", (string)e.Attribute("incl")));
             Assert.Equal("1", Incl(diff, "service", "spooler"));
         }
 
@@ -183,7 +183,7 @@ namespace BusinessLayer.Tests
 
             var diff = Filter(list);
 
-            Assert.All(diff.Root.Element("registry").Descendants(), e => Assert.Equal("1", (string)e.Attribute("incl")));
+            Assert.All(diff.Root.Element("registry").Descendants().Where(e => e.Name != "origin"), e => Assert.Equal("1", (string)e.Attribute("incl")));
             Assert.Equal("1", Incl(diff, "dir", "temp"));
         }
 
@@ -198,6 +198,7 @@ namespace BusinessLayer.Tests
             Assert.Matches(FilterManager.EnvironmentVariableParsing("{progid}$"), "Excel.Sheet8");
             Assert.Matches(FilterManager.EnvironmentVariableParsing(@"^[$WindowsFolder]\\Temp$"), @"C:\Windows\Temp");
             Assert.Equal(string.Empty, FilterManager.EnvironmentVariableParsing("100%"));
+            Assert.Equal(string.Empty, FilterManager.EnvironmentVariableParsing(@"[$NoSuchFolder]\\App"));
             Assert.Equal(string.Empty, FilterManager.EnvironmentVariableParsing(null));
         }
 

@@ -156,5 +156,30 @@ namespace BusinessLayer.Tests
             Assert.Equal("0", (string)shrunk.Attribute("parsed"));
             Assert.Null(shrunk.Element("appended"));
         }
+    
+        [Fact]
+        public void ParseShortcutArguments_SplitsOnSpacesOutsideQuotes()
+        {
+            Assert.Equal(new[] { "/a", "\"b c\"", "\"say \"hi\"\"" }, ShortcutParser.ParseShortcutArguments("/a  \"b c\" \"say \"\"hi\"\"\""));
+        }
+
+        [Fact]
+        public void ParseMultistringAppended_GivesTheAddedStrings()
+        {
+            var diff = XDocument.Parse(@"<diff><registry>
+  <value id='end' type='7' si='3'>a[~]b[~]c<origin>a[~]b</origin></value>
+  <value id='start' type='7' si='3'>c[~]a[~]b<origin>a[~]b</origin></value>
+  <value id='other' type='7' si='3'>x<origin>a</origin></value>
+</registry></diff>");
+
+            ShortcutParser.ParseMultistringAppended(diff);
+
+            var values = diff.Descendants("value").ToDictionary(v => (string)v.Attribute("id"));
+            Assert.Equal("2", (string)values["end"].Attribute("app"));
+            Assert.Equal("4", (string)values["end"].Attribute("si"));
+            Assert.Equal("[~]c", values["end"].Element("appended").Value);
+            Assert.Equal("1", (string)values["start"].Attribute("app"));
+            Assert.Null(values["other"].Attribute("app"));
+        }
     }
 }

@@ -69,7 +69,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
         /// <summary>
         /// Turns rule text into a regex in this order: MSI directory references, then %VAR%
         /// expansion, then placeholders. It returns empty when the input is empty, when a reference
-        /// cannot be resolved without a template, or when a '%' is left over.
+        /// cannot be resolved, or when a '%' is left over.
         /// </summary>
         public static string EnvironmentVariableParsing(string ret)
         {
@@ -229,7 +229,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
         /// <summary>
         /// Replaces "[$Id]" or "[$Id,N]" with a template path for the current system type and OS
         /// version. N picks the Nth candidate counting from 0; when N is absent or out of range,
-        /// the first candidate is used. References that cannot be resolved stay in place.
+        /// the first candidate is used. A reference that cannot be resolved empties the whole
+        /// rule, as it does without a template.
         /// </summary>
         private static string MsiTemplateVariableParsing(string ret)
         {
@@ -295,6 +296,10 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
                     string val = item.Attribute("path").Value;
                     // The path is escaped for regex before it is inserted.
                     ret = ret.Replace(m.Value, PathUtils.ReplaceRegexSpecialSymbols(val));
+                }
+                else
+                {
+                    return string.Empty;
                 }
             }
 

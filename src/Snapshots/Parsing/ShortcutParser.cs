@@ -38,13 +38,14 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                 if (orgnElement != null)
                 {
                     // Old and new text are encoded independently, so each side is decoded by its
-                    // own enc flag before comparing.
+                    // own enc flag before comparing. The new text is the value's own, without the
+                    // origin child.
                     bool enc1 = ((orgnElement.Attribute("enc") != null) &&
                        (orgnElement.Attribute("enc").Value.CompareTo("1") == 0));
                     bool enc2 = ((el.Attribute("enc") != null) &&
                       (el.Attribute("enc").Value.CompareTo("1") == 0));
                     var text1 = orgnElement.Value;
-                    var text2 = el.Value;
+                    var text2 = string.Concat(el.Nodes().OfType<XText>().Select(text => text.Value));
                     if (enc1)
                     {
                         text1 = Encoding.Unicode.GetString(Convert.FromBase64String(text1));

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -104,7 +105,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 								    element.Attribute("type") != null && element.Attribute("type").Value.Equals("3"))
 									break;
 
-								var value = element.Value;
+								// The value's own text, without the old value in its origin child.
+								var value = string.Concat(element.Nodes().OfType<XText>().Select(text => text.Value));
 								if (element.Attribute("enc") != null)
 								{
 									// An "enc" attribute marks data stored as base64 of UTF-16LE
