@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using BusinessLayer.Common.Configurations;
@@ -23,6 +24,20 @@ namespace BusinessLayer.Tests
     {
         public const string RegistryKey = @"Software\SnapshotTest";
         public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SnapshotTestApp";
+
+        /// <summary>
+        /// Under Mono, xunit gives the test domain an application base without the closing
+        /// separator that .NET Framework always has and the library expects.
+        /// </summary>
+        static TestMachine()
+        {
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance)
+                                                         .GetValue(AppDomain.CurrentDomain);
+            if (!setup.ApplicationBase.EndsWith("/"))
+            {
+                setup.ApplicationBase += "/";
+            }
+        }
 
         public TestMachine()
         {

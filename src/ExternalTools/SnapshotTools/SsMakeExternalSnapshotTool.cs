@@ -614,9 +614,10 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
                     if (!drive.IsSelected)
                     {
                         // Resetting to NotStarted lets the drive be scanned again later, and its
-                        // unfinished part is not merged.
+                        // unfinished part is not merged. The scan thread kills its tool run itself,
+                        // so it is waited for rather than aborted.
                         drive.State = SnapshotConfiguration.ScanState.NotStarted;
-                        t.Abort();
+                        t.Join();
                         break;
                     }
 
@@ -662,7 +663,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
                     if (!regRoot.IsSelected)
                     {
                         regRoot.State = SnapshotConfiguration.ScanState.NotStarted;
-                        t.Abort();
+                        t.Join();
                         break;
                     }
 
