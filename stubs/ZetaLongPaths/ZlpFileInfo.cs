@@ -2,7 +2,6 @@
 // information, each member handed on to System.IO; FullName is the path as it was given.
 using System;
 using System.IO;
-using System.Linq;
 
 namespace ZetaLongPaths
 {

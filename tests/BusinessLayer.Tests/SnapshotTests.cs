@@ -53,11 +53,19 @@ namespace BusinessLayer.Tests
         public void CreateSnapShot_TakesBothSnapshotsIntoArchives()
         {
             var resultFolder = SnapshotConfiguration.SnapShotFolder;
-            for (int id = 1; id <= 2; id++)
+            SnapshotConfiguration.PermissionsSnapshot.IsSelected = true;
+            try
             {
-                var input = new CreateSnapShotInput(resultFolder, id, true, null) { BackgroundWorker = Worker() };
-                SnapshotHelper.CreateSnapShot(input.TempSnapshotPath, input.SnapShotId, input.SnapShotPath, input.BackgroundWorker, input.CopyFiles);
-                Assert.False(Directory.Exists(input.TempSnapshotPath));
+                for (int id = 1; id <= 2; id++)
+                {
+                    var input = new CreateSnapShotInput(resultFolder, id, true, null) { BackgroundWorker = Worker() };
+                    SnapshotHelper.CreateSnapShot(input.TempSnapshotPath, input.SnapShotId, input.SnapShotPath, input.BackgroundWorker, input.CopyFiles);
+                    Assert.False(Directory.Exists(input.TempSnapshotPath));
+                }
+            }
+            finally
+            {
+                SnapshotConfiguration.PermissionsSnapshot.IsSelected = false;
             }
 
             var firstArchive = Path.Combine(resultFolder, "snapshot1.mgsn");
@@ -70,6 +78,7 @@ namespace BusinessLayer.Tests
             string[] entries;
             var snapshot1 = ReadArchive(Path.Combine(resultFolder, "snapshot1.mgsn"), 1, out entries);
             Assert.Contains(entries, e => e.StartsWith("txt_files/") && e.Length > "txt_files/".Length);
+            Assert.Contains("permission_snapshot_1.xml", entries);
             var snapshot2 = ReadArchive(Path.Combine(resultFolder, "snapshot2.mgsn"), 2, out entries);
 
             foreach (var pair in new[] { Tuple.Create(snapshot1, "1"), Tuple.Create(snapshot2, "2") })
