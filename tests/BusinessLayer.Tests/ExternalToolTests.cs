@@ -198,7 +198,7 @@ namespace BusinessLayer.Tests
 
                 Thread.Sleep(300);
                 big.IsSelected = false;
-            }).Start();
+            }) { IsBackground = true }.Start();
 
             machine.TakeSnapshot(1);
 

@@ -57,7 +57,7 @@ namespace BusinessLayer.Tests
             machine.Wmi.Add(new XElement("Win32_Service", new XAttribute("Name", "NewSvc"), new XAttribute("PathName", @"C:\new.exe"),
                                          new XAttribute("StartMode", "Manual"), new XAttribute("StartName", "LocalSystem")));
             machine.SaveWmi();
-            Thread.Sleep(1000);
+            Thread.Sleep(1500);
             machine.TakeSnapshot(2);
 
             var monitoring = XDocument.Load(Path.Combine(SnapshotConfiguration.SnapShotFolder, "monitoring.xml"));

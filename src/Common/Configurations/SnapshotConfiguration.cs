@@ -85,12 +85,12 @@ namespace BusinessLayer.Common.Configurations
 
         public static string SnapShotFolder { get; set; }
 
-        public static string PerUserStorage { get; set; } = Path.Combine(Path.GetTempPath(), (string)Folders.Attribute("PerUserStorage"));
+        public static string PerUserStorage { get; } = Path.Combine(Path.GetTempPath(), (string)Folders.Attribute("PerUserStorage"));
 
         /// <summary>
         /// Longer registry strings are kept as a checksum only.
         /// </summary>
-        public static int MaxRegStringVal { get; set; } = (int)Folders.Attribute("MaxRegStringVal");
+        public static int MaxRegStringVal { get; } = (int)Folders.Attribute("MaxRegStringVal");
 
         public static List<WmiSelect> WmiSelects { get; } = Settings.Element("WmiSelects").Elements("WmiSelect")
             .Select(e => new WmiSelect { Name = (string)e.Attribute("Name"), Select = (string)e.Attribute("Select") }).ToList();
