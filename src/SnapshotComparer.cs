@@ -103,8 +103,8 @@ namespace BusinessLayer.Snapshots
         }
         /// <summary>
         /// Unpacks both snapshots, builds the diff file and stores its final path on the input.
-        /// Temp folders are deleted in all cases. Exceptions are logged and not rethrown, so the
-        /// completion handler does not see them as an error.
+        /// Temp folders are deleted in all cases. Exceptions are logged and rethrown, so the
+        /// completion handler reports them as an error.
         /// </summary>
         void BackgroundWorkerDoWork(object sender, DoWorkEventArgs e)
         {
@@ -171,6 +171,7 @@ namespace BusinessLayer.Snapshots
             catch (Exception ex)
             {
                 Logger.Log(LogLevel.Error, ex.Message, ex);
+                throw;
             }
             finally
             {
@@ -178,8 +179,8 @@ namespace BusinessLayer.Snapshots
             }
         }
         /// <summary>
-        /// The CME path cleans up on cancel or error but notifies the watcher only on cancel.
-        /// Success and errors produce no watcher call.
+        /// The CME path cleans up on cancel or error and tells the watcher which of the two
+        /// happened. Success produces no watcher call.
         /// </summary>
         void BackgroundWorkerCmeRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -189,11 +190,13 @@ namespace BusinessLayer.Snapshots
                 ExternalSnapshotTool.Current.CleanUp(input.SnapShotFolder, 0);
                 if (e.Cancelled)
                     input.Watcher.ProcessCanceled();
+                else
+                    input.Watcher.ProcessError(e.Error);
             }
         }
         /// <summary>
-        /// Exceptions here are logged and swallowed, so an error reaches the completion handler
-        /// neither as Error nor as Cancelled.
+        /// Exceptions here are logged and rethrown, so an error reaches the completion handler
+        /// as Error.
         /// </summary>
         void BackgroundWorkerCmeDoWork(object sender, DoWorkEventArgs e)
         {
@@ -218,6 +221,7 @@ namespace BusinessLayer.Snapshots
             catch (Exception ex)
             {
                 Logger.Log(LogLevel.Error, ex.Message, ex);
+                throw;
             }
         }
         /// <summary>
@@ -464,15 +468,13 @@ namespace BusinessLayer.Snapshots
                                 {
                                     if (newCase.StartsWith(origCase))
                                     {
-                                        diffValue = string.Format("<![CDATA[{0}]]>",
-                                                                  "[~]" +
-                                                                  newCase.Replace(origCase, string.Empty));
+                                        diffValue = "[~]" +
+                                                    newCase.Replace(origCase, string.Empty);
                                     }
                                     else if (newCase.EndsWith(origCase))
                                     {
-                                        diffValue = string.Format("<![CDATA[{0}]]>",
-                                                                  newCase.Replace(origCase, string.Empty) + ";" +
-                                                                  "[~]");
+                                        diffValue = newCase.Replace(origCase, string.Empty) + ";" +
+                                                    "[~]";
                                     }
                                 }
 
@@ -481,7 +483,7 @@ namespace BusinessLayer.Snapshots
                                 if (!string.IsNullOrEmpty(diffValue))
                                 {
                                     sameLeaf.SetAttributeValue("si", "4");
-                                    XElement diffCaseNode = new XElement("case",new XAttribute("si", 4),diffValue);
+                                    XElement diffCaseNode = new XElement("case",new XAttribute("si", 4),new XCData(diffValue));
                                     sameLeaf.Add(diffCaseNode);
                                 }
                             }
@@ -645,7 +647,7 @@ namespace BusinessLayer.Snapshots
                 var fileNameLastChar = fileName[fileName.Length - 1];
                 if (int.TryParse(fileNameLastChar.ToString(CultureInfo.InvariantCulture), out snapshotDbId))
                 {
-                    fileName = fileName.Replace(snapshotDbId.ToString(CultureInfo.InvariantCulture), snapshotId.ToString(CultureInfo.InvariantCulture));
+                    fileName = fileName.Substring(0, fileName.Length - 1) + snapshotId.ToString(CultureInfo.InvariantCulture);
                     var newFilePath = ZlpPathHelper.Combine(folderPath, (fileName + fileExtension));
                     ZlpIOHelper.MoveFile(fileInfo.FullName,newFilePath);
                 }

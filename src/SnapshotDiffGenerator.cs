@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using BusinessLayer.Common.Messaging;
@@ -5,7 +6,6 @@ using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Snapshots.Snapshots.Filtering;
 using BusinessLayer.Snapshots.Snapshots.Helpers;
 using BusinessLayer.Snapshots.Snapshots.Parsing;
-using PACE.Common.Logging;
 using ZetaLongPaths;
 
 namespace BusinessLayer.Snapshots
@@ -24,16 +24,15 @@ namespace BusinessLayer.Snapshots
         }
 
         /// <summary>
-        /// Writes no file when an archive was not unpacked, when the worker is cancelled between
-        /// two steps or when the external tool fails. path becomes the product's file name in the
-        /// same folder when the diff holds a product.
+        /// Throws when an archive was not unpacked. Writes no file when the worker is cancelled
+        /// between two steps or when the external tool fails. path becomes the product's file name
+        /// in the same folder when the diff holds a product.
         /// </summary>
         public void GenerateDiffFile(ref string path, SnapshotUnpackResult unpackResult)
         {
             if (unpackResult != SnapshotUnpackResult.OK)
             {
-                Logger.Log(LogLevel.Error, Messages.GetText(unpackResult == SnapshotUnpackResult.Snapshot1Failed ? "FIRST_SNAP_NOTEXISTS" : "SECOND_SNAP_NOTEXISTS"));
-                return;
+                throw new FileNotFoundException(Messages.GetText(unpackResult == SnapshotUnpackResult.Snapshot1Failed ? "FIRST_SNAP_NOTEXISTS" : "SECOND_SNAP_NOTEXISTS"));
             }
 
             var worker = input.BackgroundWorker;

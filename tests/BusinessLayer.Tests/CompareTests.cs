@@ -94,14 +94,14 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
-        public void CompareShapshots_MissingSecondSnapshot_WritesNoDiff()
+        public void CompareShapshots_MissingSecondSnapshot_EndsInProcessError()
         {
             machine.TakeSnapshot(1);
             var input = Input(SnapshotConfiguration.SnapShotFolder);
 
             var watcher = machine.Compare(input);
 
-            Assert.Equal(new[] { "CompareStarted", "DiffFileCreated" }, watcher.Heard);
+            Assert.Equal(new[] { "CompareStarted", "ProcessError" }, watcher.Heard);
             Assert.False(File.Exists(input.DiffFilePath));
         }
 

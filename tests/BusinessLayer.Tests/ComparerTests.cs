@@ -23,6 +23,7 @@ namespace BusinessLayer.Tests
             Assert.False(comparer.Equals(file, XElement.Parse("<file id='a' size='5' md='00301215062026'/>")));
             Assert.False(comparer.Equals(file, XElement.Parse("<file id='a' size='4' md='01301215062026'/>")));
             Assert.True(comparer.Equals(file, XElement.Parse("<file id='a' size='4'/>")));
+            Assert.False(comparer.Equals(XElement.Parse("<file id='a' size='4' md='00300815062026'/>"), XElement.Parse("<file id='a' size='4' md='00302015062026'/>")));
         }
 
         [Fact]
@@ -34,7 +35,8 @@ namespace BusinessLayer.Tests
             Assert.True(comparer.Equals(value, XElement.Parse("<value id='v' type='1'>data</value>")));
             Assert.False(comparer.Equals(value, XElement.Parse("<value id='v' type='2'>data</value>")));
             Assert.False(comparer.Equals(value, XElement.Parse("<value id='v' type='1'>other</value>")));
-            Assert.False(comparer.Equals(XElement.Parse("<value id='v' type='3' cs='01'/>"), XElement.Parse("<value id='v' type='4' cs='01'/>")));
+            Assert.True(comparer.Equals(XElement.Parse("<value id='v' type='1' cs='01'/>"), XElement.Parse("<value id='v' type='2' cs='01'/>")));
+            Assert.False(comparer.Equals(XElement.Parse("<value id='v' type='3' cs='01'/>"), XElement.Parse("<value id='v' type='3' cs='02'/>")));
         }
 
         [Fact]
@@ -125,7 +127,7 @@ namespace BusinessLayer.Tests
 
             var path = second.Elements("var").Single(v => (string)v.Attribute("id") == "path");
             Assert.Equal("4", (string)path.Attribute("si"));
-            Assert.Equal("<![CDATA[[~];C]]>", path.Elements("case").Single(c => (string)c.Attribute("si") == "4").Value);
+            Assert.Equal("<case si=\"4\"><![CDATA[[~];C]]></case>", path.Elements("case").Single(c => (string)c.Attribute("si") == "4").ToString());
             var gone = second.Elements("var").Single(v => (string)v.Attribute("id") == "gone");
             Assert.Equal("1", (string)gone.Element("case").Attribute("si"));
         }
@@ -137,11 +139,12 @@ namespace BusinessLayer.Tests
             Directory.CreateDirectory(Path.Combine(folder, "txt_files"));
             File.WriteAllText(Path.Combine(folder, "snapshot2.xml"), "x");
             File.WriteAllText(Path.Combine(folder, "ssMake_snapshot2.snap"), "x");
+            File.WriteAllText(Path.Combine(folder, "app2_snapshot2.log"), "x");
             File.WriteAllText(Path.Combine(folder, "readme.txt"), "x");
 
             SnapshotComparer.ActualizeSnapshotFileNames(folder, 1);
 
-            Assert.Equal(new[] { "readme.txt", "snapshot1.xml", "ssMake_snapshot1.snap" },
+            Assert.Equal(new[] { "app2_snapshot1.log", "readme.txt", "snapshot1.xml", "ssMake_snapshot1.snap" },
                          Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.True(Directory.Exists(Path.Combine(folder, "txt_files")));
             Directory.Delete(folder, true);

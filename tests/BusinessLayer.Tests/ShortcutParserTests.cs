@@ -145,14 +145,21 @@ namespace BusinessLayer.Tests
             shrunk.SetAttributeValue("cp1", "notes-copy");
             shrunk.SetAttributeValue("size", "12");
             shrunk.SetAttributeValue("size1", "28");
+            Write(Path.Combine("txt_files", "empty-copy"), "");
+            var filled = FileElement(Write("empty.log", "added\n"), "app", "3");
+            filled.SetAttributeValue("cp1", "empty-copy");
+            filled.SetAttributeValue("size", "6");
+            filled.SetAttributeValue("size1", "0");
 
             ShortcutParser.ParseAppendedFile(grown, Path.Combine(root, "txt_files"));
             ShortcutParser.ParseAppendedFile(shrunk, Path.Combine(root, "txt_files"));
+            ShortcutParser.ParseAppendedFile(filled, Path.Combine(root, "txt_files"));
 
             Assert.Equal("2", (string)grown.Attribute("app"));
             Assert.Equal("4", (string)grown.Attribute("si"));
             Assert.Equal("1", (string)grown.Attribute("parsed"));
-            Assert.Equal("<![CDATA[second line\n]]>", grown.Element("appended").Value);
+            Assert.Equal("second line\n", ((XCData)grown.Element("appended").FirstNode).Value);
+            Assert.Equal("added\n", ((XCData)filled.Element("appended").FirstNode).Value);
             Assert.Equal("0", (string)shrunk.Attribute("parsed"));
             Assert.Null(shrunk.Element("appended"));
         }

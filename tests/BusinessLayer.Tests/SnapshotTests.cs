@@ -91,8 +91,8 @@ namespace BusinessLayer.Tests
                 Assert.Equal("file", (string)files["data.bin"].Attribute("type"));
                 Assert.Equal("4", (string)files["data.bin"].Attribute("size"));
                 Assert.All(files.Values, f => Assert.Equal(pair.Item2, (string)f.Attribute("si")));
-                Assert.Contains(snapshot.Element("env_vars").Element("machine").Elements("var"), v => (string)v.Attribute("name") == "SNAPTEST_SYS");
-                Assert.Contains(snapshot.Element("env_vars").Element("user").Elements("var"), v => (string)v.Attribute("name") == "SNAPTEST_USER");
+                Assert.Equal(@"C:\Tools", snapshot.Element("env_vars").Element("machine").Elements("var").Single(v => (string)v.Attribute("name") == "SNAPTEST_SYS").Element("case").Value);
+                Assert.Equal("user value", snapshot.Element("env_vars").Element("user").Elements("var").Single(v => (string)v.Attribute("name") == "SNAPTEST_USER").Element("case").Value);
                 Assert.Equal(@"C:\svc.exe", (string)snapshot.Element("services").Element("service").Attribute("pathName"));
                 Assert.Equal("7", (string)snapshot.Element("networkConnectionsAndAdapters").Element("netAdapter").Attribute("name"));
                 var setting = snapshot.Element("registry").Descendants("key").Single(k => (string)k.Attribute("id") == "snapshottest").Element("value");
@@ -114,13 +114,13 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
-        public void CreateSnapShot_ArchiveThatFails_LeavesNoPartialArchive()
+        public void CreateSnapShot_ArchiveThatFails_ThrowsAndLeavesNoPartialArchive()
         {
             var input = new CreateSnapShotInput(root, 2, false);
             Directory.CreateDirectory(input.TempSnapshotPath);
             Process.Start("ln", "-s /nonexistent/file \"" + Path.Combine(input.TempSnapshotPath, "broken") + "\"").WaitForExit();
 
-            SnapshotHelper.CreateSnapShot(input.TempSnapshotPath, 2, root, Worker(), false);
+            Assert.Throws<ApplicationException>(() => SnapshotHelper.CreateSnapShot(input.TempSnapshotPath, 2, root, Worker(), false));
 
             Assert.False(File.Exists(Path.Combine(root, "snapshot2.mgsn")));
             Assert.False(Directory.Exists(input.TempSnapshotPath));
@@ -134,6 +134,7 @@ namespace BusinessLayer.Tests
             Directory.CreateDirectory(Path.Combine(drive, "work"));
             File.WriteAllText(Path.Combine(drive, "work", "snapshot1.xml"), "x");
             File.WriteAllText(Path.Combine(drive, "small.ini"), "[a]");
+            File.SetLastWriteTime(Path.Combine(drive, "small.ini"), new DateTime(2026, 6, 15, 20, 30, 0));
             File.WriteAllText(Path.Combine(drive, "Upper.LNK"), "x");
             SnapshotHelper.AbsExclList.Add(drive + "\\work");
             SnapshotHelper.TempPath = Path.Combine(root, "txt_files");
@@ -150,6 +151,7 @@ namespace BusinessLayer.Tests
             Assert.DoesNotContain("System Volume Information", dirs);
             var files = first.Descendants("file").ToDictionary(f => (string)f.Attribute("name"));
             Assert.Null(files["small.ini"].Attribute("cp"));
+            Assert.Equal("00302015062026", (string)files["small.ini"].Attribute("md"));
             Assert.Equal("file", (string)files["Upper.LNK"].Attribute("type"));
             var copy = Path.Combine(SnapshotHelper.TempPath, (string)files["settings.ini"].Attribute("cp"));
             Assert.Equal("[main]\nkey=value\nold=gone\n", File.ReadAllText(copy));

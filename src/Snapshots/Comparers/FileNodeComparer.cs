@@ -31,9 +31,9 @@ namespace BusinessLayer.Snapshots.Snapshots.Comparers
 			if (x.Attribute("md") != null && y.Attribute("md") != null)
 			{
 				// This throws FormatException when "md" does not fit the seconds-first
-				// "ssmmhhddMMyyyy" format.
-				var mdX = System.DateTime.ParseExact(x.Attribute("md").Value, "ssmmhhddMMyyyy", StringConfig.FormattingCulture);
-				var mdY = System.DateTime.ParseExact(y.Attribute("md").Value, "ssmmhhddMMyyyy", StringConfig.FormattingCulture);
+				// "ssmmHHddMMyyyy" format.
+				var mdX = System.DateTime.ParseExact(x.Attribute("md").Value, "ssmmHHddMMyyyy", StringConfig.FormattingCulture);
+				var mdY = System.DateTime.ParseExact(y.Attribute("md").Value, "ssmmHHddMMyyyy", StringConfig.FormattingCulture);
 				mdEquals = mdX == mdY;
 			}
 			return sizeX == sizeY && mdEquals;

@@ -20,18 +20,16 @@ namespace BusinessLayer.Snapshots.Snapshots.Comparers
 
 			//Check whether the nodes' types are equal.
 			var typeX = x.Attribute("type") != null ? x.Attribute("type").Value : "";
-			// Only the presence of "cs" matters here; its text is never compared.
 			var csX = x.Attribute("cs");
 
 			var typeY = y.Attribute("type") != null ? y.Attribute("type").Value : "";
 			var csY = y.Attribute("cs");
 
-			// XAttribute has no value equality, so csX == csY holds only for one shared instance,
-			// and across two elements typeX == typeY decides.
-			bool typeOrCsEqual = (typeX == typeY) || (csX != null && csY != null && csX == csY);
+			// Two values that both carry the same checksum may differ in type.
+			bool typeOrCsEqual = (typeX == typeY) || (csX != null && csY != null && csX.Value == csY.Value);
 
-			//Check whether the object's values are equal.
-			bool valEqual = x.Value == y.Value;
+			//Check whether the object's values are equal; a value kept as a checksum has no text.
+			bool valEqual = x.Value == y.Value && (string)csX == (string)csY;
 
 			return typeOrCsEqual && valEqual;
 		}

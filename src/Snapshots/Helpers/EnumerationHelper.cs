@@ -126,7 +126,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                             }
                             x.Add(new XAttribute("size", lnt),
                                   new XAttribute("type", "app"),
-                                  new XAttribute("md", dt.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture))
+                                  new XAttribute("md", dt.ToString("ssmmHHddMMyyyy", StringConfig.FormattingCulture))
                                   );
                         }
                         else if (SnapshotConfiguration.CheckFileRegExp("ini", fileElement.Name, fileElement.Extension))
@@ -154,7 +154,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                             }
                             x.Add(new XAttribute("size", lnt),
                                   new XAttribute("type", "ini"),
-                                  new XAttribute("md", dt.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture))
+                                  new XAttribute("md", dt.ToString("ssmmHHddMMyyyy", StringConfig.FormattingCulture))
                                   );
                         }
                         else
@@ -167,7 +167,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                                 x.Add(new XAttribute("cp", fileElement.FullName),
                                       new XAttribute("type", "lnk"),
                                       new XAttribute("size", lnt),
-                                      new XAttribute("md", dt.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture))
+                                      new XAttribute("md", dt.ToString("ssmmHHddMMyyyy", StringConfig.FormattingCulture))
                                        );
                             }
                             else
@@ -175,7 +175,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                                 x.Add(new XAttribute("type", "file"),
                                       new XAttribute("size", lnt),
                                       new XAttribute("cp", fileElement.FullName),
-                                      new XAttribute("md", dt.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture))
+                                      new XAttribute("md", dt.ToString("ssmmHHddMMyyyy", StringConfig.FormattingCulture))
                                       );
                             }
                         }
@@ -560,14 +560,11 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 
         public static string CreateCheckSum(byte[] bytes)
         {
-            int sum = 0;
+            // A 64-bit FNV-1a hash as 16 hex digits, so reordered or changed bytes change it.
+            ulong sum = 14695981039346656037;
             for (int i = 0; i < bytes.Length; i++)
             {
-                // XOR-folds every byte into one value, so the result never exceeds 0xFF and is
-                // padded to 16 hex digits, e.g. bytes 0x01,0x03 give 0000000000000002. An empty
-                // array gives all zeros, and reordered or paired-identical bytes cancel out, so
-                // equal checksums do not prove equal data.
-                sum ^= (int)bytes[i];
+                sum = (sum ^ bytes[i]) * 1099511628211;
             }
             return sum.ToString("X16");
         }

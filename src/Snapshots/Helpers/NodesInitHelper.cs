@@ -189,9 +189,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                     new XAttribute("si", snapshotId));
                 var caseEl = new XElement("case", new XAttribute("si", snapshotId));
 
-                // The CDATA markers are added as text, so XLinq escapes them on save as ordinary
-                // characters rather than writing a CDATA section.
-                caseEl.Add(string.Format("<![CDATA[{0}]]>", ShortcutHelper.CleanInvalidXmlChars(o.VariableValue)));
+                caseEl.Add(new XCData(ShortcutHelper.CleanInvalidXmlChars(o.VariableValue)));
                 envVarEl.Add(caseEl);
                 element.Add(envVarEl);
             }
@@ -216,7 +214,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                     new XAttribute("si", snapshotId));
                 var caseEl = new XElement("case", new XAttribute("si", snapshotId));
 
-                caseEl.Add(string.Format("<![CDATA[{0}]]>", ShortcutHelper.CleanInvalidXmlChars(o.VariableValue)));
+                caseEl.Add(new XCData(ShortcutHelper.CleanInvalidXmlChars(o.VariableValue)));
                 envVarEl.Add(caseEl);
                 element.Add(envVarEl);
             }

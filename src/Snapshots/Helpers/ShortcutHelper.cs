@@ -201,8 +201,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                     productKey = BuildFndKey(id, hkcuReg, strPath);
                 }
 
-                // A key with no values is treated as absent, and only keys that were opened and
-                // have values are closed here.
+                // A key with no values is treated as absent; every key that was opened is closed.
+                using (productKey)
                 if (productKey != null && productKey.GetValueNames().Any())
                 {
                     ProductBuilder productBuilder = new ProductBuilder(id, productKey, strPath);
@@ -218,8 +218,6 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                         // decides the difference file name.
                         diffFile = UpdateDiffFilePath(productBuilder);                        
                     }
-
-                    productKey.Close();
                 }
             }
         }
@@ -252,7 +250,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
             {
                 // The version is not appended when the lowercased name already contains it, so
                 // "tool 3.1" with version "3.1" stays "tool_3.1.xml".
-                if (!diffFileName.Contains(productVersion.Trim()))
+                if (!diffFileName.Contains(productVersion.Trim().ToLower()))
                 {
                     diffFileName = diffFileName + "-" + productVersion.Trim().Replace(" ", string.Empty).ToLower();
                 }

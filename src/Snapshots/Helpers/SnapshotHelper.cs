@@ -89,7 +89,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 			}
 			catch (Exception ex)
 			{
-				var msg = ex.Message + "\\n" + ex.StackTrace;
+				var msg = ex.Message + "\n" + ex.StackTrace;
 				Logger.Log(LogLevel.DEBUG, msg);
 			}
 		}
@@ -287,12 +287,15 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 			{
 				Logger.Log(LogLevel.ERROR, ex.Message, ex);
 				// The worker thread is aborted and joined so it does not keep writing into root or
-				// the temp folder while the finally block deletes the folder.
+				// the temp folder while the finally block deletes the folder. The caller then gets
+				// the exception, since no snapshot was written.
 				if (thrWorker != null && thrWorker.IsAlive)
 				{
 					thrWorker.Abort();
 					thrWorker.Join();
 				}
+
+				throw;
 			}
 			finally
 			{

@@ -54,7 +54,7 @@ namespace BusinessLayer.Snapshots.Snapshots.ManagmentObjects
         public List<CustomManagmentObject> GetObjects(SnapSectionType sectionType, string queryStringParams = null)
         {
             List<CustomManagmentObject> objects = new List<CustomManagmentObject>();
-            var result = GetManagementObjectCollection(sectionType, queryStringParams);
+            using (var result = GetManagementObjectCollection(sectionType, queryStringParams))
             if (result != null)
             {
                 foreach (ManagementObject wmiObj in result)
@@ -80,11 +80,13 @@ namespace BusinessLayer.Snapshots.Snapshots.ManagmentObjects
             var wmiSelect = SnapshotConfiguration.WmiSelects.Where(wql => wql.Name.CompareTo(wmiSelectParam) == 0);
             if (!wmiSelect.Any())
                 return null;
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                string.Format(wmiSelect.FirstOrDefault().Select, (queryStringParams == null ? string.Empty : queryStringParams)));
-            ManagementObjectCollection result = searcher.Get();
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                string.Format(wmiSelect.FirstOrDefault().Select, (queryStringParams == null ? string.Empty : queryStringParams))))
+            {
+                ManagementObjectCollection result = searcher.Get();
 
-            return result;
+                return result;
+            }
         }
         #endregion Private Methods
 

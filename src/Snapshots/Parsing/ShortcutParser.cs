@@ -273,7 +273,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                                 element.SetAttributeValue("si", 4);
                                 var data = new XElement("appended",
                                     new XAttribute("type", encType),
-                                    string.Format("<![CDATA[{0}]]>", newText.Replace(oldText, string.Empty)));
+                                    new XCData(newText.StartsWith(oldText) ? newText.Substring(oldText.Length) : newText.Substring(0, newText.Length - oldText.Length)));
                                 element.Add(data);
                                 wasAppended = true;
                             }

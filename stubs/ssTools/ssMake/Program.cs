@@ -112,7 +112,7 @@ namespace SsMake
             foreach (var file in new DirectoryInfo(folder).GetFiles())
             {
                 writer.WriteLine(string.Join("\t", "F", resource, file.FullName.Substring(Path.GetFullPath(resource).TrimEnd('/').Length + 1),
-                                             file.Length, file.LastWriteTime.ToString("ssmmhhddMMyyyy")));
+                                             file.Length, file.LastWriteTime.ToString("ssmmHHddMMyyyy")));
             }
 
             foreach (var subFolder in Directory.GetDirectories(folder))
