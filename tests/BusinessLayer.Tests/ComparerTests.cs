@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -59,6 +60,14 @@ namespace BusinessLayer.Tests
             Assert.False(comparer.Equals(service, XElement.Parse("<service id='s' type='Own' pathName='q' startMode='Auto' startName='LocalSystem'/>")));
             Assert.False(comparer.Equals(service, XElement.Parse("<service id='s' type='Own' pathName='p' startMode='Manual' startName='LocalSystem'/>")));
             Assert.False(comparer.Equals(service, XElement.Parse("<service id='s' type='Own' pathName='p' startMode='Auto'/>")));
+        }
+
+        [Fact]
+        public void ExclusionListComparer_HashesEqualPathsAlike()
+        {
+            var folders = new HashSet<string>(new[] { @"Temp\", @"C:\Windows" }, new ExclusionListComparer("C:"));
+
+            Assert.Contains(@"C:\TEMP", folders);
         }
 
         [Fact]

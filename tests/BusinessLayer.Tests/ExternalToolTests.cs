@@ -151,6 +151,22 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
+        public void CmeCreation_MissingSnapshot_StopsTheToolsCompareAndEndsInProcessError()
+        {
+            TakeBothSnapshots();
+            var folder = UnpackSnapshots();
+            File.Delete(Path.Combine(folder, "snapshot2.xml"));
+            var input = new CompareSnapShotsInput(folder, new TestMachine.Watcher()) { CmePath = machine.Root };
+            var watcher = (TestMachine.Watcher)input.Watcher;
+
+            SnapshotComparer.CmeCreation(input);
+
+            Assert.True(watcher.Done.Wait(TimeSpan.FromMinutes(1)));
+            Assert.Equal("ProcessError", watcher.Heard.Last());
+            Assert.True(ExternalSnapshotTool.Current.Monitor.Error);
+        }
+
+        [Fact]
         public void ToolMonitor_FailedOrCancelledRunIsAnError()
         {
             var monitor = new SsMakeToolMonitor(null);

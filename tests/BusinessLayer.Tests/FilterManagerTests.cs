@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using BusinessLayer.Snapshots;
 using BusinessLayer.Snapshots.Snapshots.Filtering;
@@ -193,7 +194,7 @@ namespace BusinessLayer.Tests
             Environment.SetEnvironmentVariable("FILTER_TEST_HOME", @"C:\Users\me");
 
             Assert.Equal(@"C:\\Users\\me\\Data", FilterManager.EnvironmentVariableParsing(@"%FILTER_TEST_HOME%\\Data"));
-            Assert.Equal(@"^log\.[A-z0-9_]+$", FilterManager.EnvironmentVariableParsing("^log.{ext}"));
+            Assert.Equal(@"^log\.[A-Za-z0-9_]+$", FilterManager.EnvironmentVariableParsing("^log.{ext}"));
             Assert.Matches(FilterManager.EnvironmentVariableParsing("^{guid}$"), "{0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0}");
             Assert.Matches(FilterManager.EnvironmentVariableParsing("{progid}$"), "Excel.Sheet8");
             Assert.Matches(FilterManager.EnvironmentVariableParsing(@"^[$WindowsFolder]\\Temp$"), @"C:\Windows\Temp");
@@ -211,9 +212,23 @@ namespace BusinessLayer.Tests
             Assert.True(isMatch);
             Assert.True(FilterManager.ExpresionTest(true, @"^c:\\app", @"C:\Other\bin", false, "", "", ref isMatch));
             Assert.False(isMatch);
+            Assert.True(FilterManager.ExpresionTest(false, "", @"C:\My App (x86)\bin", true, "^{parent}$", "My App (x86)", ref isMatch));
+            Assert.True(isMatch);
             Assert.True(FilterManager.ExpresionTest(false, "", "", true, @"\.log$", "setup.log", ref isMatch));
             Assert.True(isMatch);
             Assert.False(FilterManager.ExpresionTest(true, "(", "x", false, "", "", ref isMatch));
+        }
+
+        [Fact]
+        public void Pattern_ResolvesEachParentLiterallyAndKeepsEscapeClasses()
+        {
+            var name = new ExclusionListFilterItem.Pattern("^{parent}$", RegexOptions.IgnoreCase);
+
+            name.ResolveParentRef(@"C:\My App (x86)");
+            Assert.True(name.IsMatch(@"C:\My App (x86)"));
+            name.ResolveParentRef(@"C:\Temp");
+            Assert.True(name.IsMatch(@"C:\Temp"));
+            Assert.True(new ExclusionListFilterItem.Pattern(@"^v\d$", RegexOptions.None).IsMatch("v1"));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
@@ -77,6 +78,28 @@ namespace BusinessLayer.Tests
             Assert.Equal("1", (string)files["app.ini"].Attribute("parsed"));
             Assert.Contains(diff.Root.Element("services").Elements("service"), s => (string)s.Attribute("id") == "newsvc");
             Assert.Null(diff.Root.Element("registry"));
+        }
+
+        [Fact]
+        public void Monitoring_CmeCreation_WritesTheMonitoredChanges()
+        {
+            machine.TakeSnapshot(1);
+            File.WriteAllText(Path.Combine(watched, "changed.txt"), "after the change");
+            Thread.Sleep(1500);
+            machine.TakeSnapshot(2);
+            var folder = Path.Combine(machine.Root, "cme_snapshots");
+            ZipFile.ExtractToDirectory(Path.Combine(SnapshotConfiguration.SnapShotFolder, "snapshot1.mgsn"), folder);
+            ZipFile.ExtractToDirectory(Path.Combine(SnapshotConfiguration.SnapShotFolder, "snapshot2.mgsn"), folder);
+            var input = new CompareSnapShotsInput(folder, new TestMachine.Watcher()) { CmePath = machine.Root };
+
+            SnapshotComparer.CmeCreation(input);
+            while (input.BackgroundWorker.IsBusy)
+            {
+                Thread.Sleep(100);
+            }
+
+            var cme = XDocument.Parse(File.ReadAllText(Path.Combine(machine.Root, Environment.MachineName + ".cme")));
+            Assert.Equal("3", (string)cme.Descendants("file").Single(f => (string)f.Attribute("name") == "changed.txt").Attribute("si"));
         }
 
         [Fact]

@@ -142,7 +142,8 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
             for (int i = 0; i < NumThreads; i++)
             {
                 // New events are created on every call, so each run waits only on its own workers'
-                // signals.
+                // signals; the previous run's events are released first.
+                resetEvents[i]?.Close();
                 resetEvents[i] = new ManualResetEvent(false);
             }
 
@@ -751,6 +752,8 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
                 item.SnapshotPath = snapName;
                 item.State = SnapshotConfiguration.ScanState.ScanFinished;
             }
+
+            process.Close();
 
             Logger.Log(LogLevel.INFO, "--->>>in CreatePartialSnapshot() procedure after process.Start()");
             Logger.Log(LogLevel.INFO, "--->>>in CreatePartialSnapshot() procedure after process.WaitForExit()");

@@ -35,9 +35,10 @@ namespace BusinessLayer.Snapshots.Snapshots.Comparers
 		// then GetHashCode() must return the same value for these objects. 
 		public int GetHashCode(string obj)
 		{
-			// This hash is case-sensitive and does not apply the drive prefix, so strings that
-			// Equals accepts can hash differently.
-			return obj.GetHashCode();
+			// Equals may put the drive in front of x only, so the hash takes the last part of the
+			// path, which the drive does not change, in lower case and without trailing backslashes.
+			var str = obj.ToLowerInvariant().TrimEnd('\\');
+			return str.Substring(str.LastIndexOf('\\') + 1).GetHashCode();
 		}
 	}
 }

@@ -29,10 +29,10 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
         public class Pattern
         {
             /// <summary>
-            /// Matches a regex metacharacter that is not escaped: a non-backslash, then an even
-            /// number of backslashes, then the symbol.
+            /// Matches a regex metacharacter that is not escaped, or an escaped letter or digit such
+            /// as \d: a non-backslash, then an even number of backslashes, then the symbol.
             /// </summary>
-            private static readonly Regex REGEX_SYMBOLS = new Regex(@"[^\\](?:\\\\)*[\.\[\]\(\)\{\}\*\+\?\|]", RegexOptions.Compiled);
+            private static readonly Regex REGEX_SYMBOLS = new Regex(@"[^\\](?:\\\\)*(?:[\.\[\]\(\)\{\}\*\+\?\|]|\\[A-Za-z0-9])", RegexOptions.Compiled);
             private static readonly Regex REGEX_ESCAPE_SLASH = new Regex(@"\\(?<symbol>[^\\])", RegexOptions.Compiled);
 
             private string _regexPatternWithParentRef;
@@ -49,14 +49,13 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
             public bool HasParentRef { get; private set; }
 
             /// <summary>
-            /// Call only when HasParentRef is true. Backslashes and dots in the parent are escaped
-            /// so they match literally.
+            /// Call only when HasParentRef is true. The parent is escaped so it matches literally,
+            /// and the pattern keeps "{parent}", so each call resolves it against its own parent.
             /// </summary>
             public void ResolveParentRef(string parent)
             {
-                parent = parent.Replace("\\", @"\\").Replace(".", @"\.");
-                _regexPatternWithParentRef = _regexPatternWithParentRef.Replace("{parent}", parent);
-                this.CreateRegex(_regexPatternWithParentRef, _regexOptionsWithParentRef);
+                parent = Regex.Escape(parent);
+                this.CreateRegex(_regexPatternWithParentRef.Replace("{parent}", parent), _regexOptionsWithParentRef);
             }
 
             public bool IsBinPath { get; private set; }

@@ -100,10 +100,10 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
             // ".{ext}" is handled before "{ext}" so that no stray dot is left in front of an
             // extension pattern that already contains "\.". Both forms are anchored at the end.
             if (ret.Contains(".{ext}"))
-                ret = ret.Replace(".{ext}", @"\.[A-z0-9_]+$");
+                ret = ret.Replace(".{ext}", @"\.[A-Za-z0-9_]+$");
 
             if (ret.Contains("{ext}"))
-                ret = ret.Replace("{ext}", @"\.[A-z0-9_]+$");
+                ret = ret.Replace("{ext}", @"\.[A-Za-z0-9_]+$");
 
             if (ret.Contains("{guid}"))
                 ret = ret.Replace("{guid}", GuidPattern);
@@ -174,7 +174,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
                     }
 
                     String prnt2 = prnt.Substring(prnt.LastIndexOf("\\") + 1).ToLower();
-                    stringNameExpression = stringNameExpression.Replace("{parent}", prnt2);
+                    stringNameExpression = stringNameExpression.Replace("{parent}", PathUtils.ReplaceRegexSpecialSymbols(prnt2));
                 }
 
                 try

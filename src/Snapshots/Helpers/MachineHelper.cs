@@ -52,13 +52,14 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
             if (bw.CancellationPending)
             {
                 //exit
-                ExternalSnapshotTool.Current.Monitor.Cancel();
+                ExternalSnapshotTool.Current.Monitor?.Cancel();
                 return;
             }
 
-            // Blocks until the external diff finishes; the merge below needs its output.
-            ExternalSnapshotTool.Current.Monitor.Wait(bw);
-            if (ExternalSnapshotTool.Current.Monitor.Error) return; //if an error occured, the semaphor in the diff tool tries to synchronize input that never comes, exit for messagebox return/dispose
+            // Blocks until the external diff finishes; the merge below needs its output. A tool that
+            // compares in place has no monitor.
+            ExternalSnapshotTool.Current.Monitor?.Wait(bw);
+            if (ExternalSnapshotTool.Current.Monitor?.Error == true) return; //if an error occured, the semaphor in the diff tool tries to synchronize input that never comes, exit for messagebox return/dispose
             ExternalSnapshotTool.Current.MergeDiffFile(ref cmeFile, ZlpPathHelper.GetDirectoryPathNameFromFilePath(snap1));
             SaveCmeFile(cmePath, cmeFile);
             // Temp data is removed only after a successful save, so a failure earlier keeps the
@@ -163,6 +164,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                 appRegKey.DeleteValue("MsiGenStartup");
             }
 
+            appRegKey?.Close();
+
             SnapshotHelper.CleanUp(ZlpPathHelper.GetFullPath(snap1), false);
             ZlpIOHelper.DeleteFile(snap2);
             ZlpIOHelper.DeleteFile(snap1);
@@ -194,6 +197,9 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
             Logger.Log(LogLevel.Debug, Messages.GetText(logResKey));
             if (!ZlpIOHelper.FileExists(snap))
             {
+                // The external compare that CmeCreate started is stopped, so its monitor does not
+                // go on waiting.
+                ExternalSnapshotTool.Current.Monitor?.Cancel();
                 throw new FileNotFoundException(Messages.GetText(exResKey));
             }
 

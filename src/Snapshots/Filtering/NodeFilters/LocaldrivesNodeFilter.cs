@@ -66,8 +66,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 							{
 								if (name.HasParentRef)
 								{
-									// This resolves the parent reference on the shared item
-									// itself, so later elements see the name already resolved.
+									// The shared item is resolved again against each file's
+									// folder.
 									name.ResolveParentRef(parentPath);
 								}
 

@@ -70,8 +70,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering.NodeFilters
 						{
 							if (item.Name.HasParentRef)
 							{
-								// This resolves the parent reference on the shared item, so the
-								// change persists for later elements.
+								// The shared item is resolved again against each value's key.
 								item.Name.ResolveParentRef(parentPath);
 							}
 
