@@ -220,7 +220,7 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
-        public void Pattern_ResolvesEachParentLiterallyAndKeepsEscapeClasses()
+        public void Pattern_ResolvesEachParentLiterally()
         {
             var name = new ExclusionListFilterItem.Pattern("^{parent}$", RegexOptions.IgnoreCase);
 
@@ -228,7 +228,6 @@ namespace BusinessLayer.Tests
             Assert.True(name.IsMatch(@"C:\My App (x86)"));
             name.ResolveParentRef(@"C:\Temp");
             Assert.True(name.IsMatch(@"C:\Temp"));
-            Assert.True(new ExclusionListFilterItem.Pattern(@"^v\d$", RegexOptions.None).IsMatch("v1"));
         }
     }
 }

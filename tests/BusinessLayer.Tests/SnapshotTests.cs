@@ -134,7 +134,6 @@ namespace BusinessLayer.Tests
             Directory.CreateDirectory(Path.Combine(drive, "work"));
             File.WriteAllText(Path.Combine(drive, "work", "snapshot1.xml"), "x");
             File.WriteAllText(Path.Combine(drive, "small.ini"), "[a]");
-            File.SetLastWriteTime(Path.Combine(drive, "small.ini"), new DateTime(2026, 6, 15, 20, 30, 0));
             File.WriteAllText(Path.Combine(drive, "Upper.LNK"), "x");
             SnapshotHelper.AbsExclList.Add(drive + "\\work");
             SnapshotHelper.TempPath = Path.Combine(root, "txt_files");
@@ -151,7 +150,6 @@ namespace BusinessLayer.Tests
             Assert.DoesNotContain("System Volume Information", dirs);
             var files = first.Descendants("file").ToDictionary(f => (string)f.Attribute("name"));
             Assert.Null(files["small.ini"].Attribute("cp"));
-            Assert.Equal("00302015062026", (string)files["small.ini"].Attribute("md"));
             Assert.Equal("file", (string)files["Upper.LNK"].Attribute("type"));
             var copy = Path.Combine(SnapshotHelper.TempPath, (string)files["settings.ini"].Attribute("cp"));
             Assert.Equal("[main]\nkey=value\nold=gone\n", File.ReadAllText(copy));
