@@ -215,7 +215,7 @@ namespace BusinessLayer.Snapshots
                         return;
                     }
 
-                    Logger.Log(LogLevel.Info, "\n" + Messages.GetText("COMPLETED_OK"),new object[] { });
+                    Logger.Log(LogLevel.Info, "\n" + Messages.GetText("COMPLETED_OK"));
                 }
             }
             catch (Exception ex)
@@ -352,7 +352,7 @@ namespace BusinessLayer.Snapshots
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log(LogLevel.Error, string.Format("{0}: {1}", ex.Message, ex.StackTrace), new object[] { ex });
+                    Logger.Log(LogLevel.Error, string.Format("{0}: {1}", ex.Message, ex.StackTrace), ex);
                 }
             }
         }
@@ -514,7 +514,7 @@ namespace BusinessLayer.Snapshots
                             }
                             catch (Exception ex)
                             {
-                                Logger.Log(LogLevel.Error, string.Format("{0}: {1}", ex.Message, ex.StackTrace), new object[] { ex });
+                                Logger.Log(LogLevel.Error, string.Format("{0}: {1}", ex.Message, ex.StackTrace), ex);
                             }
                         }
                     }
@@ -544,7 +544,7 @@ namespace BusinessLayer.Snapshots
                 // Both containers are serialized into the log so the failing input can be
                 // examined. The exception is then rethrown to abort the whole comparison.
                 Logger.Log(LogLevel.Error, string.Format("CompareLeaves failed: leafNodeName - <{0}>, fisrt - <{1}>, second - <{2}>", leafNodeName, first.ToString(SaveOptions.DisableFormatting), second.ToString(SaveOptions.DisableFormatting)),
-                                      new object[] {ex});
+                                      ex);
                 throw;
             }
         }

@@ -108,7 +108,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 					ZlpIOHelper.CreateDirectory(SnapshotConfiguration.SnapShotFolder);
 				}
 
-				Logger.Log(LogLevel.High, PerfomanceTag.GetStartTag("[Monitoring]"), new object[0]);
+				Logger.Log(LogLevel.High, PerfomanceTag.GetStartTag("[Monitoring]"));
 				stopwatch.Restart();
 				Singleton<SystemMonitor>.Instance.Start();
 			}
@@ -118,7 +118,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 				Singleton<SystemMonitor>.Instance.Stop(SnapshotConfiguration.SnapShotFolder + "\\monitoring.xml");
 
 				stopwatch.Stop();
-				Logger.Log(LogLevel.High, PerfomanceTag.GetCompletedTag("[Monitoring]", stopwatch.Elapsed), new object[0]);
+				Logger.Log(LogLevel.High, PerfomanceTag.GetCompletedTag("[Monitoring]", stopwatch.Elapsed));
 			}
 
 			var snapshotItems = SnapshotConfiguration.LocalDrives.Concat(SnapshotConfiguration.RegistryRoots).Where(item => item.IsSelected);

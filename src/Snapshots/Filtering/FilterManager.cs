@@ -444,8 +444,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
         private void ByExclusionLists()
         {
             var groups =
-                _exclusionList.Cast<ExclusionList.ExclusionListItem>()
-                    .GroupBy(item => item.Resource)
+                _exclusionList.GroupBy(item => item.Resource)
                     .Select(itemsByResource => new { Resource = itemsByResource.Key, Items = itemsByResource });
 
             foreach (var itemGroup in groups)

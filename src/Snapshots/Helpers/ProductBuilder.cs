@@ -175,7 +175,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
             string dispVersion)
         {
             var attrName = version[versionKey].ToLower();
-            var defVersion = ((int)versionKey == (int)VersionType.VersionMajor) ? "0" : "1";
+            var defVersion = (versionKey == VersionType.VersionMajor) ? "0" : "1";
             if (this.ValueNames.Contains(version[versionKey]))
             {
                 if (!string.IsNullOrEmpty(versionValue))

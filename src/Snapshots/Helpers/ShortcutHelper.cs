@@ -143,7 +143,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 
         private static void ProcessUninstallKeys(XContainer root, ref string diffFile, XElement uninstall)
         {
-            foreach (var itemKey in uninstall.Elements(XName.Get("key")))
+            foreach (var itemKey in uninstall.Elements("key"))
             {
                 // The "path" attribute wins over "id"; a key with neither is skipped.
                 string id = (itemKey.Attribute("path") != null) ? itemKey.Attribute("path").Value : (itemKey.Attribute("id") != null) ? itemKey.Attribute("id").Value : string.Empty;
@@ -162,7 +162,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 
                 foreach (var item in smallIconSearch)
                 {
-                    foreach (var appicon in item.Elements(XName.Get("value")).Where(val => val.Attribute("id").Value.CompareTo("producticon") == 0))
+                    foreach (var appicon in item.Elements("value").Where(val => val.Attribute("id").Value.CompareTo("producticon") == 0))
                     {
                         appIconSearch = true;
                         //If the appicon is encoded, decode it
