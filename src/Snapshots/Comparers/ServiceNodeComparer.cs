@@ -36,9 +36,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Comparers
 			// Check whether the object is null 
 			if (obj == null) return 0;
 
-			int hashCode = obj.Attribute("id").Value.GetHashCode();
-
-			return hashCode;
+			return obj.Attribute("id").Value.GetHashCode();
 		}
 	}
 }

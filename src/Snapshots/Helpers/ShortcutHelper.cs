@@ -81,9 +81,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 
         public static string CleanInvalidXmlChars(string text)
         {
-            string re = RegexTemplate.XmlInvalidChars.Replace(text, string.Empty);
-
-            return re;
+            return RegexTemplate.XmlInvalidChars.Replace(text, string.Empty);
         }
 
         public static string GetStringRegistryValue(RegistryKey regKey, string valueName, string defaultValue = "")

@@ -83,9 +83,7 @@ namespace BusinessLayer.Snapshots.Snapshots.ManagmentObjects
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                 string.Format(wmiSelect.FirstOrDefault().Select, (queryStringParams == null ? string.Empty : queryStringParams))))
             {
-                ManagementObjectCollection result = searcher.Get();
-
-                return result;
+                return searcher.Get();
             }
         }
         #endregion Private Methods

@@ -134,8 +134,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                         if (shrtct.IsLocal)
                         {
                             var targetArguments = shrtct.Arguments.Trim();
-                            List<string> args = new List<string>();
-                            args = ParseShortcutArguments(targetArguments);
+                            List<string> args = ParseShortcutArguments(targetArguments);
                             var extractedIconPath = shrtct.IconPath;
                             // An icon path of the form "file,index" is cut at the comma. If
                             // nothing comes before the comma, the target is used as the file and
@@ -166,7 +165,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                             if (!string.IsNullOrEmpty(shrtct.HotKey))
                                 shortcutEl.SetAttributeValue("hot_key", shrtct.HotKey);
                             if (!string.IsNullOrEmpty(extractedIconPath))
-                                shortcutEl.SetAttributeValue("icon_path", extractedIconPath); ;
+                                shortcutEl.SetAttributeValue("icon_path", extractedIconPath);
                             if (!string.IsNullOrEmpty(shrtct.WorkingDir))
                                 shortcutEl.SetAttributeValue("work_dir", shrtct.WorkingDir);
                             shortcutEl.SetAttributeValue("wnd_style", shrtct.WindowStyle);
@@ -233,7 +232,6 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                 string filePathNew;
                 string filePathOld;
                 Boolean isNew;
-                var status = 0;
                 bool wasAppended = false;
                 GetParseFileParameters(element, textFilesPath, out filePathNew, out filePathOld, out isNew);
                 // A new file, or one that the ini comparison already handled, is not checked for
@@ -284,8 +282,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                         wasAppended = false;
                     }
                 }
-                status = wasAppended ? 1 : 0;
-                element.SetAttributeValue("parsed", status);
+                element.SetAttributeValue("parsed", wasAppended ? 1 : 0);
             }
         }
 
