@@ -22,8 +22,8 @@ namespace BusinessLayer.Snapshots
         /// </summary>
         public bool CheckAppSettingRegExp(AppliedToTypeForAppSetting regexType, string value)
         {
-            bool isEcludedInclude = false;
-            bool isEclude = false;
+            bool isIncluded = false;
+            bool isExcluded = false;
 
             if( _regex.ContainsKey(regexType) && _regex[regexType].ContainsKey(ActionType.Include) )
             {
@@ -31,7 +31,7 @@ namespace BusinessLayer.Snapshots
                 {
                     if (regex.IsMatch(value))
                     {
-                        isEcludedInclude = true;
+                        isIncluded = true;
                     }
                 }
             }
@@ -42,12 +42,12 @@ namespace BusinessLayer.Snapshots
                 {
                     if (regex.IsMatch(value))
                     {
-                        isEclude = true;
+                        isExcluded = true;
                     }
                 }
             }
 
-            return (isEclude || isEcludedInclude);
+            return (isExcluded || isIncluded);
         }
 
         /// <summary>

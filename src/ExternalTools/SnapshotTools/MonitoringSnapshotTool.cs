@@ -145,9 +145,9 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 		/// </summary>
 		public void MergeDiffFile(ref XDocument diffSummary, string snapshotDirPath)
 		{
-			var externalDDFilePath = CreateDiffFileName(snapshotDirPath);
+			var externalDiffFilePath = CreateDiffFileName(snapshotDirPath);
 
-			if (!ZlpIOHelper.FileExists(externalDDFilePath))
+			if (!ZlpIOHelper.FileExists(externalDiffFilePath))
 			{
 				// Fails rather than merging when Compare has not copied monitoring.xml into this
 				// folder.
@@ -157,7 +157,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 			XDocument externalDiffSummary;
 
 			// Suggested by MSDN at http://msdn.microsoft.com/en-us/library/system.xml.linq.xelement.load.aspx
-			using (XmlTextReader reader = new XmlTextReader(externalDDFilePath))
+			using (XmlTextReader reader = new XmlTextReader(externalDiffFilePath))
 			{
 				// Turns off resolving external entities and DTDs while loading the file.
 				reader.XmlResolver = null;
@@ -188,7 +188,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 				SsMakeExternalSnapshotTool.AddElement(diffSummary, externalDiffSummary, "services");
 
 				// Handle lnk files
-				var lnksMethod = externalDiffSummary.Root.Descendants("file").Where(file =>
+				var lnkFiles = externalDiffSummary.Root.Descendants("file").Where(file =>
 												{
 													var si = file.Attribute("si");
 													var name = file.Attribute("name");
@@ -198,33 +198,33 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 													return si != null && ! (si.Value.Equals("1")) &&
 																 name != null && name.Value.ToLower().IndexOf(".lnk", StringComparison.Ordinal) > 0;
 												});
-				foreach (var file in lnksMethod)
+				foreach (var file in lnkFiles)
 				{
 					file.SetAttributeValue("type", "lnk");
 				}
 
 				// Handle ini, corrupted and appended files
-				var corruptedIniMethod = externalDiffSummary.Root.Descendants("file").Where(file =>
+				var addedFiles = externalDiffSummary.Root.Descendants("file").Where(file =>
 												{
 													var si = file.Attribute("si");
 													// Only files with si 2 and no type yet are checked,
 													// so shortcuts typed above are skipped.
 													return si != null && si.Value.Equals("2") && file.Attribute("type") == null;
 												});
-				corruptedIniMethod.ForEach(file =>
+				addedFiles.ForEach(file =>
 														{
-															var htmlFile = file.Attribute("name") != null
+															var fileInfo = file.Attribute("name") != null
 																	 ? new ZlpFileInfo(file.Attribute("name").Value)
 																	 : null;
-															if (htmlFile != null)
+															if (fileInfo != null)
 															{
 																// The ini rule wins when a file matches both the ini
 																// and appended patterns.
-																if (SnapshotConfiguration.CheckFileRegExp("ini", htmlFile.Name, htmlFile.Extension))
+																if (SnapshotConfiguration.CheckFileRegExp("ini", fileInfo.Name, fileInfo.Extension))
 																{
 																	file.SetAttributeValue("type", "ini");
 																}
-																else if (SnapshotConfiguration.CheckFileRegExp("appended", htmlFile.Name, htmlFile.Extension))
+																else if (SnapshotConfiguration.CheckFileRegExp("appended", fileInfo.Name, fileInfo.Extension))
 																{
 																	file.SetAttributeValue("type", "app");
 																}
@@ -235,7 +235,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 				diffSummary = externalDiffSummary;
 			}
 
-			ZlpIOHelper.DeleteFile(externalDDFilePath);
+			ZlpIOHelper.DeleteFile(externalDiffFilePath);
 		}
 
 		public void Reset()

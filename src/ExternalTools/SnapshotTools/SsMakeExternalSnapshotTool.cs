@@ -825,10 +825,10 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
                 return;
             }
 
-            XElement defaultPrinter = to.Root.Element(elementName);
-            if (defaultPrinter != null)
+            XElement existingElement = to.Root.Element(elementName);
+            if (existingElement != null)
             {
-                defaultPrinter.Remove();
+                existingElement.Remove();
             }
             to.Root.Add(el);
         }

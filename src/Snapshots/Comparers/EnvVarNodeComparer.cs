@@ -21,27 +21,27 @@ namespace BusinessLayer.Snapshots.Snapshots.Comparers
 			if (x == null || y == null) return false;
 
 			//Check whether the nodes' properties are equal.
-			string usageX = "";
+			string valueX = "";
 			// A variable without a "case" child compares as an empty string, so it equals one
 			// whose first "case" is blank.
-			string usageY = "";
+			string valueY = "";
 
 			if (x.HasElements)
 			{
 				// Only the first "case" counts, so a difference in any later one goes unnoticed.
 				var caseElemX = x.Elements("case").FirstOrDefault();
 				if (caseElemX != null)
-					usageX = caseElemX.Value.Trim().Replace("<![CDATA[", "").Replace("]]>", "");
+					valueX = caseElemX.Value.Trim().Replace("<![CDATA[", "").Replace("]]>", "");
 			}
 
 			if (y.HasElements)
 			{
 				var caseElemY = y.Elements("case").FirstOrDefault();
 				if (caseElemY != null)
-					usageY = caseElemY.Value.Trim().Replace("<![CDATA[", "").Replace("]]>", "");
+					valueY = caseElemY.Value.Trim().Replace("<![CDATA[", "").Replace("]]>", "");
 			}
 
-			return usageX == usageY;
+			return valueX == valueY;
 		}
 
 		// If Equals() returns true for a pair of objects  

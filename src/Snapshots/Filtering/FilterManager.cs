@@ -85,10 +85,10 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
             {
                 if (m.Success && !string.IsNullOrEmpty(m.Value))
                 {
-                    string release = Environment.GetEnvironmentVariable(m.Groups["name"].Value);
+                    string variableValue = Environment.GetEnvironmentVariable(m.Groups["name"].Value);
                     // Expanded values are regex-escaped so paths match literally. An undefined
                     // variable expands to nothing.
-                    ret = ret.Replace(m.Value, Regex.Escape(release ?? string.Empty));
+                    ret = ret.Replace(m.Value, Regex.Escape(variableValue ?? string.Empty));
                 }
             }
 
@@ -164,17 +164,17 @@ namespace BusinessLayer.Snapshots.Snapshots.Filtering
                     // "{parent}" becomes the last segment of the parent of locTest, after trailing
                     // backslashes are stripped. For example "a\b\\c" gives "a\b\", trimmed to
                     // "a\b", giving "b".
-                    String prnt = locTest.Substring(0, locTest.LastIndexOf("\\"));
-                    if (prnt.EndsWith("\\"))
+                    String parent = locTest.Substring(0, locTest.LastIndexOf("\\"));
+                    if (parent.EndsWith("\\"))
                     {
                         do
                         {
-                            prnt = prnt.Substring(0, prnt.Length - 1);
-                        } while (prnt.EndsWith("\\"));
+                            parent = parent.Substring(0, parent.Length - 1);
+                        } while (parent.EndsWith("\\"));
                     }
 
-                    String prnt2 = prnt.Substring(prnt.LastIndexOf("\\") + 1).ToLower();
-                    stringNameExpression = stringNameExpression.Replace("{parent}", PathUtils.ReplaceRegexSpecialSymbols(prnt2));
+                    String parentName = parent.Substring(parent.LastIndexOf("\\") + 1).ToLower();
+                    stringNameExpression = stringNameExpression.Replace("{parent}", PathUtils.ReplaceRegexSpecialSymbols(parentName));
                 }
 
                 try

@@ -147,7 +147,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                 string id = (itemKey.Attribute("path") != null) ? itemKey.Attribute("path").Value : (itemKey.Attribute("id") != null) ? itemKey.Attribute("id").Value : string.Empty;
                 if (string.IsNullOrEmpty(id)) continue;
 
-                var appIconSearch = false;
+                var appIconFound = false;
                 var appIconPath = string.Empty;
                 // Searches keys whose parent id is "products" and whose grandparent id is
                 // "installer"; the first "producticon" value found ends both loops.
@@ -162,15 +162,15 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                 {
                     foreach (var appicon in item.Elements("value").Where(val => val.Attribute("id").Value.CompareTo("producticon") == 0))
                     {
-                        appIconSearch = true;
+                        appIconFound = true;
                         //If the appicon is encoded, decode it
                         appIconPath = appicon.Attribute("enc") != null && appicon.Attribute("enc").Value.CompareTo("1") == 0 ? Encoding.Unicode.GetString(Convert.FromBase64String(appicon.Value)) : appicon.Value;
                         break;
                     }
-                    if (appIconSearch) break;
+                    if (appIconFound) break;
                 }
 
-                ProcessProgramPropertyPaths(root, ref diffFile, id, appIconSearch, appIconPath);
+                ProcessProgramPropertyPaths(root, ref diffFile, id, appIconFound, appIconPath);
             }
         }
 

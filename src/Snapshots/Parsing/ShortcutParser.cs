@@ -34,17 +34,17 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
             {
                 // Without an origin element there is no old text to compare against, so the value
                 // is skipped.
-                XElement orgnElement = el.Element("origin");
-                if (orgnElement != null)
+                XElement originElement = el.Element("origin");
+                if (originElement != null)
                 {
                     // Old and new text are encoded independently, so each side is decoded by its
                     // own enc flag before comparing. The new text is the value's own, without the
                     // origin child.
-                    bool enc1 = ((orgnElement.Attribute("enc") != null) &&
-                       (orgnElement.Attribute("enc").Value.CompareTo("1") == 0));
+                    bool enc1 = ((originElement.Attribute("enc") != null) &&
+                       (originElement.Attribute("enc").Value.CompareTo("1") == 0));
                     bool enc2 = ((el.Attribute("enc") != null) &&
                       (el.Attribute("enc").Value.CompareTo("1") == 0));
-                    var text1 = orgnElement.Value;
+                    var text1 = originElement.Value;
                     var text2 = string.Concat(el.Nodes().OfType<XText>().Select(text => text.Value));
                     if (enc1)
                     {
@@ -69,8 +69,8 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                         string appendedText = text2.Replace(text1, string.Empty);
                         // The appended part is re-encoded only when the new value was encoded, so
                         // it keeps the same form as its parent.
-                        var apdtEl = new XElement("appended", enc2 ? Convert.ToBase64String(Encoding.Unicode.GetBytes(appendedText)) : appendedText);
-                        el.Add(apdtEl);
+                        var appendedElement = new XElement("appended", enc2 ? Convert.ToBase64String(Encoding.Unicode.GetBytes(appendedText)) : appendedText);
+                        el.Add(appendedElement);
                     }
                 }
             }
@@ -84,10 +84,10 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
             var targetPaths = new List<string>();
             foreach (var shortcut in shortcuts)
             {
-                var shtctType = shortcut.Attribute("type");
-                var shtctSi = shortcut.Attribute("si");
-                if (shtctType != null && shtctType.Value.CompareTo("lnk") == 0 &&
-                    shtctSi != null && (shtctSi.Value.CompareTo("1") != 0))
+                var shortcutType = shortcut.Attribute("type");
+                var shortcutSi = shortcut.Attribute("si");
+                if (shortcutType != null && shortcutType.Value.CompareTo("lnk") == 0 &&
+                    shortcutSi != null && (shortcutSi.Value.CompareTo("1") != 0))
                 {
                     shortcut.SetAttributeValue("parsed", 0);
                     string targetPath = string.Empty;
@@ -117,9 +117,9 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
             diffFolder = ZlpPathHelper.Combine(diffDir, diffFolder);
             if (!ZlpIOHelper.DirectoryExists(diffFolder))
                 ZlpIOHelper.CreateDirectory(diffFolder);
-            var shortuctDir = ZlpPathHelper.Combine(snapshotsDirName, "shortcuts");
+            var shortcutDir = ZlpPathHelper.Combine(snapshotsDirName, "shortcuts");
             var msiTool = new MsiShortcutTool();
-            List<MsiShortcutTargetParseInfo> msiShortcuts = msiTool.ParseShortcuts(targetPaths, shortuctDir, diffFolder);
+            List<MsiShortcutTargetParseInfo> msiShortcuts = msiTool.ParseShortcuts(targetPaths, shortcutDir, diffFolder);
             if (msiShortcuts != null)
             {
                 // This loop covers every element, including ones skipped above. The cp lookup
@@ -128,50 +128,50 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                 {
                     var shortcutPath = shortcut.Attribute("cp").Value;
                     // Paths are matched case-insensitively by lowering both sides.
-                    var shrtct = msiShortcuts.Find(inf => (inf.ShortcutPath.ToLower().CompareTo(shortcutPath.ToLower()) == 0));
-                    if (shrtct != null && shrtct.IsParsed)
+                    var shortcutInfo = msiShortcuts.Find(inf => (inf.ShortcutPath.ToLower().CompareTo(shortcutPath.ToLower()) == 0));
+                    if (shortcutInfo != null && shortcutInfo.IsParsed)
                     {
-                        if (shrtct.IsLocal)
+                        if (shortcutInfo.IsLocal)
                         {
-                            var targetArguments = shrtct.Arguments.Trim();
+                            var targetArguments = shortcutInfo.Arguments.Trim();
                             List<string> args = ParseShortcutArguments(targetArguments);
-                            var extractedIconPath = shrtct.IconPath;
+                            var extractedIconPath = shortcutInfo.IconPath;
                             // An icon path of the form "file,index" is cut at the comma. If
                             // nothing comes before the comma, the target is used as the file and
                             // the ",index" part is kept.
                             if (extractedIconPath.Contains(","))
                             {
-                                extractedIconPath = shrtct.IconPath.Substring(0, shrtct.IconPath.IndexOf(","));
+                                extractedIconPath = shortcutInfo.IconPath.Substring(0, shortcutInfo.IconPath.IndexOf(","));
                                 if (string.IsNullOrEmpty(extractedIconPath))
                                 {
-                                    extractedIconPath = shrtct.Target + shrtct.IconPath;
+                                    extractedIconPath = shortcutInfo.Target + shortcutInfo.IconPath;
                                 }
                             }
                             else
                             {
                                 if (string.IsNullOrEmpty(extractedIconPath))
                                 {
-                                    extractedIconPath = shrtct.Target;
+                                    extractedIconPath = shortcutInfo.Target;
                                 }
                                 // With no index given, index 0 is added, and an empty icon path
                                 // falls back to the target, for example "app.exe" becomes
                                 // "app.exe,0".
                                 extractedIconPath = extractedIconPath + ",0";
                             }
-                            var shortcutEl = new XElement("shortcut", new XAttribute("target", shrtct.Target));
-                            ShortcutHelper.SetShortcutIncl(shortcut, shrtct.Target, exclusionOptions);
-                            if (!string.IsNullOrEmpty(shrtct.Description))
-                                shortcutEl.SetAttributeValue("descr", shrtct.Description);
-                            if (!string.IsNullOrEmpty(shrtct.HotKey))
-                                shortcutEl.SetAttributeValue("hot_key", shrtct.HotKey);
+                            var shortcutEl = new XElement("shortcut", new XAttribute("target", shortcutInfo.Target));
+                            ShortcutHelper.SetShortcutIncl(shortcut, shortcutInfo.Target, exclusionOptions);
+                            if (!string.IsNullOrEmpty(shortcutInfo.Description))
+                                shortcutEl.SetAttributeValue("descr", shortcutInfo.Description);
+                            if (!string.IsNullOrEmpty(shortcutInfo.HotKey))
+                                shortcutEl.SetAttributeValue("hot_key", shortcutInfo.HotKey);
                             if (!string.IsNullOrEmpty(extractedIconPath))
                                 shortcutEl.SetAttributeValue("icon_path", extractedIconPath);
-                            if (!string.IsNullOrEmpty(shrtct.WorkingDir))
-                                shortcutEl.SetAttributeValue("work_dir", shrtct.WorkingDir);
-                            shortcutEl.SetAttributeValue("wnd_style", shrtct.WindowStyle);
-                            shortcutEl.SetAttributeValue("adv", shrtct.IsAdvertized);
-                            if (!string.IsNullOrEmpty(shrtct.ExtractedIconPath))
-                                shortcutEl.SetAttributeValue("icon_extracted", PathUtils.GetRelativePath(shrtct.ExtractedIconPath, diffDir));
+                            if (!string.IsNullOrEmpty(shortcutInfo.WorkingDir))
+                                shortcutEl.SetAttributeValue("work_dir", shortcutInfo.WorkingDir);
+                            shortcutEl.SetAttributeValue("wnd_style", shortcutInfo.WindowStyle);
+                            shortcutEl.SetAttributeValue("adv", shortcutInfo.IsAdvertized);
+                            if (!string.IsNullOrEmpty(shortcutInfo.ExtractedIconPath))
+                                shortcutEl.SetAttributeValue("icon_extracted", PathUtils.GetRelativePath(shortcutInfo.ExtractedIconPath, diffDir));
                             for (int i = 0; i < args.Count; i++)
                             {
                                 var argEl = new XElement("argument");
@@ -247,7 +247,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                         if (size != null && oldSize != null && Convert.ToInt32(size.Value) > Convert.ToInt32(oldSize.Value))
                         {
                             string encType = "ansi";
-                            ZetaLongPaths.Native.FileAttributes FileAttrs = ZlpIOHelper.GetFileAttributes(filePathNew);
+                            ZetaLongPaths.Native.FileAttributes fileAttributes = ZlpIOHelper.GetFileAttributes(filePathNew);
                             // The attributes are cleared so a read-only or hidden file can be
                             // opened for read and write, then restored once the encoding check is
                             // done.
@@ -257,7 +257,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                             {
                                 encType = "unicode";
                             }
-                            ZlpIOHelper.SetFileAttributes(filePathNew, FileAttrs);
+                            ZlpIOHelper.SetFileAttributes(filePathNew, fileAttributes);
                             // ISO-8859-1 maps each byte to one char, so byte-level prefix and
                             // suffix tests work whatever the real encoding is.
                             string newText = ZlpIOHelper.ReadAllText(filePathNew, System.Text.Encoding.GetEncoding("ISO-8859-1"));
@@ -356,19 +356,19 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
         //check if file is unicode
         private static bool IsUnicode(FileStream fs)
         {
-            byte[] Unicode = new byte[4];
-            fs.Read(Unicode, 0, 4);
+            byte[] header = new byte[4];
+            fs.Read(header, 0, 4);
             fs.Close();
             // The buffer always has length 4, so these length checks never return. A short file
             // leaves zero bytes, which match no mark.
-            if (Unicode.Length < 2) return false;
-            if (Unicode[0] == 0xfe && Unicode[1] == 0xff) return true;
-            if (Unicode[0] == 0xff && Unicode[1] == 0xfe) return true;
-            if (Unicode.Length < 3) return false;
-            if (Unicode[0] == 0xef && Unicode[1] == 0xbb && Unicode[2] == 0xbf) return true;
-            if (Unicode.Length < 4) return false;
-            if (Unicode[0] == 0x00 && Unicode[1] == 0x00 && Unicode[2] == 0xfe && Unicode[3] == 0xff) return true;
-            if (Unicode[0] == 0xff && Unicode[1] == 0xfe && Unicode[2] == 0x00 && Unicode[3] == 0x00) return true;
+            if (header.Length < 2) return false;
+            if (header[0] == 0xfe && header[1] == 0xff) return true;
+            if (header[0] == 0xff && header[1] == 0xfe) return true;
+            if (header.Length < 3) return false;
+            if (header[0] == 0xef && header[1] == 0xbb && header[2] == 0xbf) return true;
+            if (header.Length < 4) return false;
+            if (header[0] == 0x00 && header[1] == 0x00 && header[2] == 0xfe && header[3] == 0xff) return true;
+            if (header[0] == 0xff && header[1] == 0xfe && header[2] == 0x00 && header[3] == 0x00) return true;
             return false;
         }
     }
