@@ -103,8 +103,6 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 				//ensure we create the snapshot folder before starting snapshots so that the profile snapshot has a place to put the .inf file
 				if (!ZlpIOHelper.DirectoryExists(SnapshotConfiguration.SnapShotFolder))
 				{
-					// The profile snapshot writes its .inf file here, so the folder must exist
-					// before monitoring starts.
 					ZlpIOHelper.CreateDirectory(SnapshotConfiguration.SnapShotFolder);
 				}
 
