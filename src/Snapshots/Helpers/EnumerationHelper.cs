@@ -62,44 +62,44 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
 
                 var files = ZlpIOHelper.GetFiles(parentDir, "*.*");
 
-                foreach (var fileElement in files)
+                foreach (var file in files)
                 {
                     try
                     {
-                        var x = new XElement("file", new XAttribute("name", fileElement.Name)
-                                                   , new XAttribute("id", fileElement.Name.ToLower())
+                        var x = new XElement("file", new XAttribute("name", file.Name)
+                                                   , new XAttribute("id", file.Name.ToLower())
                                                    , new XAttribute("si", snapshotId));
 
                         // If LastWriteTime cannot be read, "md" falls back to the
                         // DateTime.MinValue text instead of skipping the file.
                         var dt = DateTime.MinValue;
-                        long lnt;
+                        long length;
                         try
                         {
-                            lnt = fileElement.Length;
+                            length = file.Length;
                         }
                         catch (Exception exLen)
                         {
                             // A size that cannot be read counts as 0, so the file gets no copy
                             // under the 16-byte rule below.
-                            lnt = 0;
+                            length = 0;
                             string strErrorInfo = exLen.Message + "\\n" + exLen.StackTrace;
                             Logger.Log(LogLevel.Debug, strErrorInfo);
                         }
 
                         try
                         {
-                            dt = fileElement.LastWriteTime;
+                            dt = file.LastWriteTime;
                         }
                         catch (Exception exLW)
                         {
                             string strErrorInfo = exLW.Message + "\\n" + exLW.StackTrace;
                             Logger.Log(LogLevel.Debug, strErrorInfo);
                         }
-                        if (SnapshotConfiguration.CheckFileRegExp("appended", fileElement.Name, fileElement.Extension))
+                        if (SnapshotConfiguration.CheckFileRegExp("appended", file.Name, file.Extension))
                         {
                             // Only files of at least 16 bytes get a "cp" attribute.
-                            if (lnt >= 16L)
+                            if (length >= 16L)
                             {
                                 // Only snapshot 1 copies the file to the temp folder under a new
                                 // GUID, so the earlier content survives for comparison; later
@@ -110,49 +110,49 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                                     try
                                     {
                                         Guid guid = Guid.NewGuid();
-                                        ZlpIOHelper.CopyFile(fileElement.FullName, ZlpPathHelper.Combine(SnapshotHelper.TempPath, guid.ToString()), true);
+                                        ZlpIOHelper.CopyFile(file.FullName, ZlpPathHelper.Combine(SnapshotHelper.TempPath, guid.ToString()), true);
                                         x.Add(new XAttribute("cp", guid));
                                     }
                                     catch (Exception exCopy)
                                     {
-                                        x.Add(new XAttribute("cp", fileElement.FullName));
+                                        x.Add(new XAttribute("cp", file.FullName));
                                         Logger.Log(LogLevel.Debug, exCopy.ToString());
                                     }
                                 }
                                 else
                                 {
-                                    x.Add(new XAttribute("cp", fileElement.FullName));
+                                    x.Add(new XAttribute("cp", file.FullName));
                                 }
                             }
-                            x.Add(new XAttribute("size", lnt),
+                            x.Add(new XAttribute("size", length),
                                   new XAttribute("type", "app"),
                                   new XAttribute("md", dt.ToString("ssmmHHddMMyyyy", StringConfig.FormattingCulture))
                                   );
                         }
-                        else if (SnapshotConfiguration.CheckFileRegExp("ini", fileElement.Name, fileElement.Extension))
+                        else if (SnapshotConfiguration.CheckFileRegExp("ini", file.Name, file.Extension))
                         {
-                            if (lnt >= 16L)
+                            if (length >= 16L)
                             {
                                 if (snapshotId == 1)
                                 {
                                     try
                                     {
                                         Guid guid = Guid.NewGuid();
-                                        ZlpIOHelper.CopyFile(fileElement.FullName, ZlpPathHelper.Combine(SnapshotHelper.TempPath, guid.ToString()), true);
+                                        ZlpIOHelper.CopyFile(file.FullName, ZlpPathHelper.Combine(SnapshotHelper.TempPath, guid.ToString()), true);
                                         x.Add(new XAttribute("cp", guid));
                                     }
                                     catch (Exception exCopy)
                                     {
-                                        x.Add(new XAttribute("cp", fileElement.FullName));
+                                        x.Add(new XAttribute("cp", file.FullName));
                                         Logger.Log(LogLevel.Debug, exCopy.Message);
                                     }
                                 }
                                 else
                                 {
-                                    x.Add(new XAttribute("cp", fileElement.FullName));
+                                    x.Add(new XAttribute("cp", file.FullName));
                                 }
                             }
-                            x.Add(new XAttribute("size", lnt),
+                            x.Add(new XAttribute("size", length),
                                   new XAttribute("type", "ini"),
                                   new XAttribute("md", dt.ToString("ssmmHHddMMyyyy", StringConfig.FormattingCulture))
                                   );
@@ -162,19 +162,19 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                             // Matched against the extension only, which is case-sensitive, so
                             // ".LNK" falls through to the plain file branch.
                             var regex = new Regex(@"\.lnk$");
-                            if (regex.Match(fileElement.Extension).Success)
+                            if (regex.Match(file.Extension).Success)
                             {
-                                x.Add(new XAttribute("cp", fileElement.FullName),
+                                x.Add(new XAttribute("cp", file.FullName),
                                       new XAttribute("type", "lnk"),
-                                      new XAttribute("size", lnt),
+                                      new XAttribute("size", length),
                                       new XAttribute("md", dt.ToString("ssmmHHddMMyyyy", StringConfig.FormattingCulture))
                                        );
                             }
                             else
                             {
                                 x.Add(new XAttribute("type", "file"),
-                                      new XAttribute("size", lnt),
-                                      new XAttribute("cp", fileElement.FullName),
+                                      new XAttribute("size", length),
+                                      new XAttribute("cp", file.FullName),
                                       new XAttribute("md", dt.ToString("ssmmHHddMMyyyy", StringConfig.FormattingCulture))
                                       );
                             }
@@ -585,7 +585,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                      new XAttribute("id", valueName.ToLower()),
                      new XAttribute("si", snapshotId));
 
-            var dc = string.Empty;
+            var data = string.Empty;
 
             try
             {
@@ -599,25 +599,25 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                         break;
                     case RegistryValueKind.DWord:
                         prop.SetAttributeValue("type", (int)RegistryValueType.REG_DWORD);
-                        dc = regKey.GetValue(valueName) + "";
+                        data = regKey.GetValue(valueName) + "";
                         break;
                     case RegistryValueKind.QWord:
                         prop.SetAttributeValue("type", (int)RegistryValueType.REG_QWORD);
-                        dc = regKey.GetValue(valueName) + "";
+                        data = regKey.GetValue(valueName) + "";
                         break;
                     case RegistryValueKind.ExpandString:
                         prop.SetAttributeValue("type", (int)RegistryValueType.REG_EXPAND_SZ);
-                        dc = (string)regKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                        data = (string)regKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                         // Strings longer than the configured limit keep only a checksum of their
                         // UTF-16 bytes, and the element text stays empty.
-                        if (dc.Length > SnapshotConfiguration.MaxRegStringVal)
+                        if (data.Length > SnapshotConfiguration.MaxRegStringVal)
                         {
-                            prop.Add(new XAttribute("cs", CreateCheckSum(Encoding.Unicode.GetBytes(dc))));
-                            dc = string.Empty;
+                            prop.Add(new XAttribute("cs", CreateCheckSum(Encoding.Unicode.GetBytes(data))));
+                            data = string.Empty;
                         }
                         else
                         {
-                            dc = FormatByStringPattern(dc, out isEnc);
+                            data = FormatByStringPattern(data, out isEnc);
                         }
                         break;
                     case RegistryValueKind.MultiString:
@@ -632,18 +632,18 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                             var str = (strings[i] ?? string.Empty).Replace("[", @"[\[]").Replace("]", @"[\]]");
                             if (i != 0)
                             {
-                                dc += "[~]";
+                                data += "[~]";
                             }
-                            dc += str;
+                            data += str;
                         }
-                        if (dc.Length > SnapshotConfiguration.MaxRegStringVal)
+                        if (data.Length > SnapshotConfiguration.MaxRegStringVal)
                         {
-                            prop.Add(new XAttribute("cs", CreateCheckSum(Encoding.Unicode.GetBytes(dc))));
-                            dc = string.Empty;
+                            prop.Add(new XAttribute("cs", CreateCheckSum(Encoding.Unicode.GetBytes(data))));
+                            data = string.Empty;
                         }
                         else
                         {
-                            dc = FormatByStringPattern(dc, out isEnc);
+                            data = FormatByStringPattern(data, out isEnc);
                         }
                         break;
                     case RegistryValueKind.Unknown:
@@ -692,24 +692,24 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                         break;
                     default:
                         prop.SetAttributeValue("type", (int)RegistryValueType.REG_SZ);
-                        dc = (string)regKey.GetValue(valueName);
-                        if (dc.Length > SnapshotConfiguration.MaxRegStringVal)
+                        data = (string)regKey.GetValue(valueName);
+                        if (data.Length > SnapshotConfiguration.MaxRegStringVal)
                         {
-                            prop.Add(new XAttribute("cs", CreateCheckSum(Encoding.Unicode.GetBytes(dc))));
-                            dc = string.Empty;
+                            prop.Add(new XAttribute("cs", CreateCheckSum(Encoding.Unicode.GetBytes(data))));
+                            data = string.Empty;
                         }
                         else
                         {
-                            dc = FormatByStringPattern(dc, out isEnc);
+                            data = FormatByStringPattern(data, out isEnc);
                         }
                         break;
                 }
 
                 // An empty value leaves the element without text, the same as a value that was
                 // replaced by a checksum.
-                if (!string.IsNullOrEmpty(dc))
+                if (!string.IsNullOrEmpty(data))
                 {
-                    prop.Value = dc;
+                    prop.Value = data;
                 }
                 if(isEnc) {
                     prop.Add(new XAttribute("enc", 1));
