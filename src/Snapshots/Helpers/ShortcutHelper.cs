@@ -224,12 +224,12 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
         {
             // A product counts as present when the name matches and, if the builder has a display
             // version, the version matches too; only then is the new node skipped.
-            var downLoadResult = root.Elements("product")
+            var productExists = root.Elements("product")
                                     .Any(key => key.Attribute("name") != null && key.Attribute("name").Value == productBuilder.DispName && 
                                          (!productBuilder.HasDisplayVersion || 
                                          (key.Attribute("displayversion") != null && key.Attribute("displayversion").Value == productBuilder.DispVersion)));
 
-            if (!downLoadResult)
+            if (!productExists)
             {
                 root.Add(productNode);
             }
